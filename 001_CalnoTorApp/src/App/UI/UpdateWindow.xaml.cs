@@ -1,0 +1,3 @@
+namespace CalnoTor.App.Update;
+
+public sealed record ForcedUpdateResult(ForcedUpdateOutcome Outcome, string Version, string Detail);

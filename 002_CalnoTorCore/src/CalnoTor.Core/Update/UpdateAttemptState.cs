@@ -1,0 +1,8 @@
+namespace CalnoTor.Core.Update;
+
+public enum UpdateAttemptOutcome
+{
+    None,
+    Succeeded,
+    Failed,
+}

@@ -1,0 +1,76 @@
+namespace CalnoTor.Core.Config;
+
+public enum LocalIntegrationMethod
+{
+    Deeplink,
+    Database,
+    File,
+    Clipboard,
+}
+
+public enum DatabaseProvider
+{
+    SqlServer,
+    MySql,
+    PostgreSql,
+    Oracle,
+    Firebird,
+    Sqlite,
+    Access,
+    Odbc,
+}
+
+/// <summary>
+/// How DatabaseConnectionString is interpreted.
+/// </summary>
+public enum DatabaseConnectionKind
+{
+    Server,
+    File,
+    Dsn,
+}
+
+public enum FileEncodingOption
+{
+    Utf8,
+    Ansi,
+}
+
+/// <summary>
+/// Where the cart video comes from: Native is the widget's own capture; Local is a local source.
+/// </summary>
+public enum CartCaptureMode
+{
+    Native,
+    Local,
+}
+
+public enum SizeMode
+{
+    Percent,
+    Pixels,
+}
+
+public enum OverlapMitigationMode
+{
+    Off,
+    AutoHide,
+}
+
+/// <summary>
+/// Whole-widget theme. System leaves window and page colors to WebView2's own prefers-color-scheme
+/// heuristic; Light/Dark pin both the window paint and the SPA UI to the chosen theme.
+/// </summary>
+public enum ThemeMode
+{
+    System,
+    Light,
+    Dark,
+}
+
+/// <summary>Where the panel docks: right side keeps mascot on the left; left side mirrors mascot to the right.</summary>
+public enum PanelSide
+{
+    Right,
+    Left,
+}
