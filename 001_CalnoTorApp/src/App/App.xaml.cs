@@ -34,7 +34,7 @@ public partial class App : Application
 
             // O instalador da integração direta traz os dados do banco de um JSON
             // temporário; o `--dados-banco=<caminho>` aponta pra ele.
-            if (presetConfig.Erp.LocalMethod == LocalIntegrationMethod.DirectDatabase
+            if (presetConfig.Erp.LocalMethod == LocalIntegrationMethod.Database
                 && StartupArguments.TryGetArgument(e.Args, "--dados-banco", out var dataPath)
                 && File.Exists(dataPath))
             {
@@ -42,7 +42,7 @@ public partial class App : Application
             }
 
             presetStore.Save(presetConfig);
-            DebugLogService.Instance.Log(LogCategory.General,
+            DebugLogService.Instance.Log(LogCategory.Sistema,
                 $"ERP \"{presetConfig.Erp.ErpName}\" configurado pela instalação.");
             Shutdown();
             return;
@@ -74,7 +74,7 @@ public partial class App : Application
 
     private void OnDispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
     {
-        DebugLogService.Instance.Log(LogCategory.Error, $"Exceção não tratada: {e.Exception}");
+        DebugLogService.Instance.Log(LogCategory.Erro, $"Exceção não tratada: {e.Exception}");
         e.Handled = true;
     }
 

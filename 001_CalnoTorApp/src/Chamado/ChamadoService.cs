@@ -337,10 +337,10 @@ public sealed class ChamadoService : IDisposable
     }
 
     private static void Log(string message) =>
-        DebugLogService.Instance.Log(LogCategory.Scripts, message);
+        DebugLogService.Instance.Log(LogCategory.Chamado, message);
 
     private static void LogError(string message) =>
-        DebugLogService.Instance.Log(LogCategory.General, message);
+        DebugLogService.Instance.Log(LogCategory.Erro, message);
 
     public void Dispose()
     {

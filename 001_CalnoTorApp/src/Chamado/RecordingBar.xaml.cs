@@ -48,7 +48,7 @@ public partial class RecordingBar : Window
     private void OnSourceInitialized(object? sender, EventArgs e)
     {
         if (!NativeMethods.SetWindowDisplayAffinity(new WindowInteropHelper(this).Handle, NativeMethods.WDA_EXCLUDEFROMCAPTURE))
-            Log.Instance.Log(LogCategory.Scripts,
+            Log.Instance.Log(LogCategory.Chamado,
                 "Este Windows não permite esconder a barra de gravação do vídeo; ela vai aparecer na gravação.");
         UpdateElapsed();
         _timer.Start();

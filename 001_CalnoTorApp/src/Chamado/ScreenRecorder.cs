@@ -202,7 +202,7 @@ public sealed class ScreenRecorder
     {
         if (!OperatingSystem.IsWindowsVersionAtLeast(10, 0, 20348))
         {
-            DebugLogService.Instance.Log(LogCategory.ScreenCapture, "Este Windows não permite gravar sem a borda amarela.");
+            DebugLogService.Instance.Log(LogCategory.Chamado, "Este Windows não permite gravar sem a borda amarela.");
             return false;
         }
 
@@ -214,12 +214,12 @@ public sealed class ScreenRecorder
                 return true;
             }
 
-            DebugLogService.Instance.Log(LogCategory.ScreenCapture, $"O Windows não liberou a gravação sem borda ({access}).");
+            DebugLogService.Instance.Log(LogCategory.Chamado, $"O Windows não liberou a gravação sem borda ({access}).");
             return false;
         }
         catch (Exception exception)
         {
-            DebugLogService.Instance.Log(LogCategory.ScreenCapture, $"O Windows recusou a gravação sem borda: {exception.Message}");
+            DebugLogService.Instance.Log(LogCategory.Chamado, $"O Windows recusou a gravação sem borda: {exception.Message}");
             return false;
         }
     }
@@ -350,7 +350,7 @@ public sealed class ScreenRecorder
         }
         catch (Exception exception)
         {
-            DebugLogService.Instance.Log(LogCategory.VideoRecorder, $"Falha ao entregar quadro da gravação: {exception.Message}");
+            DebugLogService.Instance.Log(LogCategory.Chamado, $"Falha ao entregar quadro da gravação: {exception.Message}");
         }
     }
 

@@ -26,7 +26,7 @@ public enum DatabaseProvider
 public enum DatabaseConnectionKind
 {
     Server,
-    File,
+    EmbeddedFile,
     Dsn,
 }
 
@@ -42,7 +42,7 @@ public enum FileEncodingOption
 public enum CartCaptureMode
 {
     Native,
-    Local,
+    LocalIntegration,
 }
 
 public enum SizeMode
@@ -54,7 +54,7 @@ public enum SizeMode
 public enum OverlapMitigationMode
 {
     Off,
-    AutoHide,
+    AutoHideOnOverlap,
 }
 
 /// <summary>

@@ -97,7 +97,7 @@ public sealed class WebViewHost
         var folder = WebViewDataFolder.Resolve();
         if (folder.Note is not null)
         {
-            DebugLogService.Instance.Log(LogCategory.General, folder.Note);
+            DebugLogService.Instance.Log(LogCategory.Sistema, folder.Note);
         }
 
         var options = new CoreWebView2EnvironmentOptions(
@@ -114,7 +114,7 @@ public sealed class WebViewHost
         _webView.CoreWebView2.WebMessageReceived += (_, e) =>
         {
             var json = e.WebMessageAsJson;
-            DebugLogService.Instance.Log(LogCategory.WebViewRaw, $"postMessage recebido: {json}");
+            DebugLogService.Instance.Log(LogCategory.WebView, $"postMessage recebido: {json}");
             RawMessageReceived?.Invoke(json);
         };
         _webView.CoreWebView2.SourceChanged += (_, _) => SourceChanged?.Invoke(_webView.CoreWebView2.Source);
@@ -122,7 +122,7 @@ public sealed class WebViewHost
         {
             if (!e.IsSuccess)
             {
-                DebugLogService.Instance.Log(LogCategory.Error,
+                DebugLogService.Instance.Log(LogCategory.Erro,
                     $"Falha ao carregar página (WebErrorStatus={e.WebErrorStatus}).");
             }
         };
@@ -169,18 +169,18 @@ public sealed class WebViewHost
 
                     if (eventName is not null && IgnoredSseEvents.Contains(eventName))
                     {
-                        DebugLogService.Instance.Log(LogCategory.WebViewRaw, $"Mensagem SSE de controle ignorada (CDP): {description}");
+                        DebugLogService.Instance.Log(LogCategory.WebView, $"Mensagem SSE de controle ignorada (CDP): {description}");
                         return;
                     }
 
-                    DebugLogService.Instance.Log(LogCategory.WebViewRaw, $"Mensagem SSE detectada (CDP): {description}");
+                    DebugLogService.Instance.Log(LogCategory.WebView, $"Mensagem SSE detectada (CDP): {description}");
                     SseMessageDetected?.Invoke();
                 };
-            DebugLogService.Instance.Log(LogCategory.General, "Detecção de atividade via SSE (CDP) habilitada.");
+            DebugLogService.Instance.Log(LogCategory.Sistema, "Detecção de atividade via SSE (CDP) habilitada.");
         }
         catch (Exception ex)
         {
-            DebugLogService.Instance.Log(LogCategory.Error, $"Falha ao habilitar detecção de SSE via CDP: {ex.Message}");
+            DebugLogService.Instance.Log(LogCategory.Erro, $"Falha ao habilitar detecção de SSE via CDP: {ex.Message}");
         }
     }
 
@@ -257,18 +257,18 @@ public sealed class WebViewHost
             return false;
         }
 
-        DebugLogService.Instance.Log(LogCategory.Navigation, $"Link externo detectado: {uriString}");
+        DebugLogService.Instance.Log(LogCategory.WebView, $"Link externo detectado: {uriString}");
 
         _ = Task.Run(() =>
         {
             try
             {
                 Process.Start(new ProcessStartInfo(uriString) { UseShellExecute = true });
-                DebugLogService.Instance.Log(LogCategory.Navigation, $"Link externo repassado ao SO: {uriString}");
+                DebugLogService.Instance.Log(LogCategory.WebView, $"Link externo repassado ao SO: {uriString}");
             }
             catch (Exception ex)
             {
-                DebugLogService.Instance.Log(LogCategory.Error, $"Falha ao abrir link externo '{uriString}': {ex.Message}");
+                DebugLogService.Instance.Log(LogCategory.Erro, $"Falha ao abrir link externo '{uriString}': {ex.Message}");
             }
         });
 
@@ -297,13 +297,13 @@ public sealed class WebViewHost
         var scriptPath = Path.Combine(AppContext.BaseDirectory, "Resources", "Scripts", "local-capture.js");
         if (!File.Exists(scriptPath))
         {
-            DebugLogService.Instance.Log(LogCategory.Error, $"Script de captura local não encontrado em {scriptPath}.");
+            DebugLogService.Instance.Log(LogCategory.Erro, $"Script de captura local não encontrado em {scriptPath}.");
             return null;
         }
 
         var script = await File.ReadAllTextAsync(scriptPath);
         var scriptId = await _webView.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(script);
-        DebugLogService.Instance.Log(LogCategory.General, "Captura local de eventos habilitada.");
+        DebugLogService.Instance.Log(LogCategory.Sistema, "Captura local de eventos habilitada.");
         return scriptId;
     }
 
@@ -337,7 +337,7 @@ public sealed class WebViewHost
             + "}catch(e){}})();";
 
         _widgetInfoScriptId = await _webView.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(infoScript);
-        DebugLogService.Instance.Log(LogCategory.Installation, $"Instalação {instalacaoId} exposta às páginas do Syvolia.");
+        DebugLogService.Instance.Log(LogCategory.Instalacao, $"Instalação {instalacaoId} exposta às páginas do Syvolia.");
     }
 
     /// <summary>
@@ -351,7 +351,7 @@ public sealed class WebViewHost
         }
 
         _webView.CoreWebView2.RemoveScriptToExecuteOnDocumentCreated(scriptId);
-        DebugLogService.Instance.Log(LogCategory.General, "Captura local de eventos desabilitada.");
+        DebugLogService.Instance.Log(LogCategory.Sistema, "Captura local de eventos desabilitada.");
     }
 
     /// <summary>
@@ -372,7 +372,7 @@ public sealed class WebViewHost
         _webView.CoreWebView2.WebResourceRequested += OnWebResourceRequested;
         _networkCaptureEnabled = true;
 
-        DebugLogService.Instance.Log(LogCategory.General, "Captura de eventos de rede habilitada.");
+        DebugLogService.Instance.Log(LogCategory.Sistema, "Captura de eventos de rede habilitada.");
     }
 
     /// <summary>
@@ -393,7 +393,7 @@ public sealed class WebViewHost
 
         _networkCaptureEnabled = false;
 
-        DebugLogService.Instance.Log(LogCategory.General, "Captura de eventos de rede desabilitada.");
+        DebugLogService.Instance.Log(LogCategory.Sistema, "Captura de eventos de rede desabilitada.");
     }
 
     /// <summary>
@@ -425,19 +425,19 @@ public sealed class WebViewHost
         }
         catch (Exception ex)
         {
-            DebugLogService.Instance.Log(LogCategory.Error, $"Falha ao ler corpo da requisição capturada: {ex.Message}");
+            DebugLogService.Instance.Log(LogCategory.Erro, $"Falha ao ler corpo da requisição capturada: {ex.Message}");
             return;
         }
 
         var body = Encoding.UTF8.GetString(requestBytes);
-        DebugLogService.Instance.Log(LogCategory.WebViewRaw, $"Evento de rede capturado: {body}");
+        DebugLogService.Instance.Log(LogCategory.WebView, $"Evento de rede capturado: {body}");
 
         var json = "{}";
         var jsonResponseStream = new MemoryStream(Encoding.UTF8.GetBytes(json));
         e.Response = _webView.CoreWebView2.Environment
             .CreateWebResourceResponse(jsonResponseStream, 200, "OK", "Content-Type: application/json");
 
-        DebugLogService.Instance.Log(LogCategory.WebViewRaw, "Envio pro servidor SYVOLIA bloqueado (modo Local).");
+        DebugLogService.Instance.Log(LogCategory.WebView, "Envio pro servidor SYVOLIA bloqueado (modo Local).");
 
         _webView.Dispatcher.BeginInvoke(() =>
         {
@@ -448,7 +448,7 @@ public sealed class WebViewHost
             }
             catch (Exception ex)
             {
-                DebugLogService.Instance.Log(LogCategory.Error, $"Falha ao processar evento de rede capturado: {ex.Message}");
+                DebugLogService.Instance.Log(LogCategory.Erro, $"Falha ao processar evento de rede capturado: {ex.Message}");
             }
         });
     }
@@ -460,7 +460,7 @@ public sealed class WebViewHost
             return;
         }
 
-        DebugLogService.Instance.Log(LogCategory.WebViewRaw, $"Navegando para: {url}");
+        DebugLogService.Instance.Log(LogCategory.WebView, $"Navegando para: {url}");
         _webView.CoreWebView2.Navigate(url);
     }
 

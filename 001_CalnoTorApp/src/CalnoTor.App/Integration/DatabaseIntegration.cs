@@ -21,19 +21,19 @@ public static class DatabaseIntegration
     {
         if (string.IsNullOrWhiteSpace(config.Query))
         {
-            DebugLogService.Instance.Log(LogCategory.Integration, $"Evento '{message.Type}' ignorado: nenhuma query configurada (erp.database.query).");
+            DebugLogService.Instance.Log(LogCategory.Integracao, $"Evento '{message.Type}' ignorado: nenhuma query configurada (erp.database.query).");
             return IntegrationResult.Fail("Integração não configurada", "Falta a query na tela de configuração.");
         }
 
         try
         {
             var rows = await ExecuteAsync(config, message, rollback: false);
-            DebugLogService.Instance.Log(LogCategory.Integration, $"Evento '{message.Type}' (id={message.EventId}) gravado no banco ({DescribeRows(rows)}).");
+            DebugLogService.Instance.Log(LogCategory.Integracao, $"Evento '{message.Type}' (id={message.EventId}) gravado no banco ({DescribeRows(rows)}).");
             return IntegrationResult.Ok("Enviado ao banco do ERP");
         }
         catch (Exception ex)
         {
-            DebugLogService.Instance.Log(LogCategory.Error, $"Falha ao executar a query do evento '{message.Type}' ({DatabaseProviders.Get(config.Provider).DisplayName}): {ex.Message}");
+            DebugLogService.Instance.Log(LogCategory.Erro, $"Falha ao executar a query do evento '{message.Type}' ({DatabaseProviders.Get(config.Provider).DisplayName}): {ex.Message}");
             return IntegrationResult.Fail("Não foi possível gravar no banco do ERP", FriendlyError(ex));
         }
     }

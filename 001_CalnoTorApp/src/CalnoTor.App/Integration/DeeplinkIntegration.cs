@@ -20,7 +20,7 @@ public static class DeeplinkIntegration
         var url = ErpEventUrlBuilder.TryBuildUrl(urlTemplate, message);
         if (url is null)
         {
-            DebugLogService.Instance.Log(LogCategory.Erp, $"Evento '{message.Type}' ignorado: nenhuma URL de ERP configurada (erp.urlTemplate).");
+            DebugLogService.Instance.Log(LogCategory.DeeplinkSaida, $"Evento '{message.Type}' ignorado: nenhuma URL de ERP configurada (erp.urlTemplate).");
             return IntegrationResult.Fail("Integração não configurada", "Falta a URL do ERP na tela de configuração.");
         }
 
@@ -36,12 +36,12 @@ public static class DeeplinkIntegration
                 return Process.Start(startInfo);
             });
 
-            DebugLogService.Instance.Log(LogCategory.Erp, $"Evento '{message.Type}' (id={message.EventId}) disparado pro ERP.");
+            DebugLogService.Instance.Log(LogCategory.DeeplinkSaida, $"Evento '{message.Type}' (id={message.EventId}) disparado pro ERP.");
             return IntegrationResult.Ok("Enviado ao ERP");
         }
         catch (Exception ex)
         {
-            DebugLogService.Instance.Log(LogCategory.Error, $"Falha ao disparar evento '{message.Type}' pro ERP: {ex.Message}");
+            DebugLogService.Instance.Log(LogCategory.Erro, $"Falha ao disparar evento '{message.Type}' pro ERP: {ex.Message}");
             return IntegrationResult.Fail("Não foi possível abrir o ERP", "O protocolo do ERP não está registrado neste computador.");
         }
     }

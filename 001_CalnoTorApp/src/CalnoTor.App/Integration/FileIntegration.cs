@@ -28,11 +28,11 @@ public static class FileIntegration
     public static Task<IntegrationResult> SendAsync(FileIntegrationConfig config, ClickEventMessage message)
     {
         var template = string.IsNullOrWhiteSpace(config.Template) ? "{{productCode}}" : config.Template;
-        var content = TemplateRenderer.Render(template, message, null, LogCategory.Integration);
+        var content = TemplateRenderer.Render(template, message, null, LogCategory.Integracao);
 
         if (string.IsNullOrWhiteSpace(content))
         {
-            DebugLogService.Instance.Log(LogCategory.Integration, $"Evento '{message.Type}' sem conteúdo pra gravar: os campos do template vieram vazios.");
+            DebugLogService.Instance.Log(LogCategory.Integracao, $"Evento '{message.Type}' sem conteúdo pra gravar: os campos do template vieram vazios.");
             return Task.FromResult(IntegrationResult.Fail("Arquivo não gerado", "Os campos configurados vieram vazios neste clique."));
         }
 
@@ -41,7 +41,7 @@ public static class FileIntegration
         var finalExtension = IntegrationFileName.NormalizeExtension(config.FinalExtension, ".txt");
         var tempExtension = IntegrationFileName.NormalizeExtension(config.TempExtension, ".tmp");
         var fileName = baseName + finalExtension;
-        var encoding = config.Encoding == FileEncodingOption.CP1252 ? Encoding.GetEncoding(1252) : new UTF8Encoding(false);
+        var encoding = config.Encoding == FileEncodingOption.Ansi ? Encoding.GetEncoding(1252) : new UTF8Encoding(false);
 
         return Task.Run(() =>
         {
@@ -61,12 +61,12 @@ public static class FileIntegration
                     File.Move(tempPath, finalPath, overwrite: true); // rename é atômico no mesmo volume.
                 }
 
-                DebugLogService.Instance.Log(LogCategory.Integration, $"Evento '{message.Type}' (id={message.EventId}) gravado em {finalPath}.");
+                DebugLogService.Instance.Log(LogCategory.Integracao, $"Evento '{message.Type}' (id={message.EventId}) gravado em {finalPath}.");
                 return IntegrationResult.Ok("Arquivo gerado", fileName);
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
             {
-                DebugLogService.Instance.Log(LogCategory.Error, $"Falha ao gravar arquivo de integração em '{folder}': {ex.Message}");
+                DebugLogService.Instance.Log(LogCategory.Erro, $"Falha ao gravar arquivo de integração em '{folder}': {ex.Message}");
                 return IntegrationResult.Fail("Não foi possível gravar o arquivo", ex is UnauthorizedAccessException ? "Sem permissão de escrita na pasta configurada." : ex.Message);
             }
         });

@@ -360,7 +360,7 @@ public partial class AdminWindow : Window
         if (!string.IsNullOrWhiteSpace(erpName))
         {
             var mensagem = $"Configuração do ERP \"{erpName}\" aplicada ao salvar. URL do ERP: {ErpUrlTemplateBox.Text}";
-            DebugLogService.Instance.Log(LogCategory.Info, mensagem);
+            DebugLogService.Instance.Log(LogCategory.Sistema, mensagem);
         }
     }
 
@@ -492,7 +492,7 @@ public partial class AdminWindow : Window
 
     private void OnBrowseDbFileClick(object sender, RoutedEventArgs e)
     {
-        var filter = SelectedDbProvider.Provider == DatabaseProvider.MicrosoftAccess
+        var filter = SelectedDbProvider.Provider == DatabaseProvider.Access
             ? "Banco do Access (*.mdb;*.accdb)|*.mdb;*.accdb|Todos os arquivos (*.*)|*.*"
             : "Banco SQLite (*.db;*.sqlite;*.sqlite3;*.db3)|*.db;*.sqlite;*.sqlite3;*.db3|Todos os arquivos (*.*)|*.*";
         var dialog = new OpenFileDialog { Filter = filter, CheckFileExists = true };
@@ -543,7 +543,7 @@ public partial class AdminWindow : Window
         }
         catch (Exception ex)
         {
-            DebugLogService.Instance.Log(LogCategory.Erp, $"Teste do banco ({SelectedDbProvider.DisplayName}) falhou: {ex.Message}");
+            DebugLogService.Instance.Log(LogCategory.Integracao, $"Teste do banco ({SelectedDbProvider.DisplayName}) falhou: {ex.Message}");
             ShowDbTestResult(false, $"Falhou: {DatabaseIntegration.FriendlyError(ex)}");
         }
         finally

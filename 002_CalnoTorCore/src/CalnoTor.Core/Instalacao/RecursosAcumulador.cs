@@ -49,9 +49,9 @@ public sealed class RecursosAcumulador
             RamLivreMb: ramLivre,
             WidgetMb: (int)(widgetSoma / n),
             WebviewMb: (int)(webviewSoma / n),
-            WidgetPicoMb: memoria,
-            CpuPctMedia: (int)Math.Round(cpuSoma / n),
-            CpuPctMax: (int)Math.Round(cpuMax),
+            PicoMb: memoria,
+            CpuPct: (int)Math.Round(cpuSoma / n),
+            PicoCpuPct: (int)Math.Round(cpuMax),
             Gravando: canal,
             MonitoresGravando: canal == null ? 0 : monitores,
             Amostras: n);

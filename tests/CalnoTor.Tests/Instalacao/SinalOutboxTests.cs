@@ -1,0 +1,83 @@
+using System.Net.Http;
+using CalnoTor.Core.Instalacao;
+
+namespace CalnoTor.Tests.Instalacao;
+
+public class SinalOutboxTests
+{
+    private readonly UsageAccumulator _usage = new();
+    private readonly EventoBuffer _eventos = new();
+    private readonly List<string> _log = new();
+    private int _persisted;
+
+    public SinalOutboxTests()
+    {
+        _usage.Add("2025-03-10", 9, "u", 60, 60, 0);
+        _eventos.Add(EventoUso.Create(EventoUso.Aberto, DateTime.UtcNow, "u"));
+    }
+
+    private Task<string?> Flush(SinalOutbox outbox, Func<LoteSinal, Task<string>> send) =>
+        outbox.FlushAsync(send, () => _persisted++, _log.Add);
+
+    [Fact]
+    public async Task AcceptedBatchLeavesNothingPending()
+    {
+        var outbox = new SinalOutbox(_usage, _eventos);
+        LoteSinal? sent = null;
+
+        var result = await Flush(outbox, lote => { sent = lote; return Task.FromResult("ok"); });
+
+        Assert.Equal("ok", result);
+        Assert.Equal((1, 1), (sent!.Uso.Count, sent.Eventos.Count));
+        Assert.Null(outbox.Lote);
+        Assert.Empty(_usage.Snapshot());
+        Assert.Empty(_eventos.Snapshot().Itens);
+        Assert.True(_persisted > 0);
+    }
+
+    [Fact]
+    public async Task BadRequestDiscardsTheBatchWithLog()
+    {
+        var outbox = new SinalOutbox(_usage, _eventos);
+        LoteSinal? sent = null;
+
+        var result = await Flush(outbox, lote => { sent = lote; throw new SinalRecusadoException(400); });
+
+        Assert.Null(result);
+        Assert.Null(outbox.Lote);
+        Assert.Contains(sent!.EnvioId, Assert.Single(_log));
+        Assert.Empty(_usage.Snapshot());
+    }
+
+    [Fact]
+    public async Task FailedBatchIsKeptAndSentAgainUnderTheSameEnvioId()
+    {
+        var outbox = new SinalOutbox(_usage, _eventos);
+        await Assert.ThrowsAsync<SinalRecusadoException>(() => Flush(outbox, _ => throw new SinalRecusadoException(503)));
+        var kept = outbox.Lote!;
+        Assert.Single(kept.Uso);
+
+        // Reinício: o lote guardado volta pelo estado, e o uso novo sai num lote à parte.
+        _usage.Add("2025-03-10", 10, "u", 30, 0, 0);
+        var restored = new SinalOutbox(_usage, new EventoBuffer(), kept);
+        var sent = new List<LoteSinal>();
+        var result = await Flush(restored, lote => { sent.Add(lote); return Task.FromResult(lote.EnvioId); });
+
+        Assert.Equal(kept.EnvioId, sent[0].EnvioId);
+        Assert.Equal(10, Assert.Single(sent[1].Uso).Hora);
+        Assert.Equal(sent[1].EnvioId, result);
+        Assert.Null(restored.Lote);
+    }
+
+    [Fact]
+    public async Task NetworkFailureOfThePendingBatchKeepsNewUsageUnsent()
+    {
+        var pendente = new LoteSinal { Uso = { new UsoHora { Dia = "2025-03-09", Hora = 8, UsuarioWindows = "u", SegAberto = 5 } } };
+        var outbox = new SinalOutbox(_usage, _eventos, pendente);
+
+        await Assert.ThrowsAsync<HttpRequestException>(() => Flush(outbox, _ => throw new HttpRequestException("rede")));
+
+        Assert.Same(pendente, outbox.Lote);
+        Assert.Single(_usage.Snapshot());
+    }
+}

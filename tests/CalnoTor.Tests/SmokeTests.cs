@@ -1,0 +1,7 @@
+namespace CalnoTor.Tests;
+
+public class SmokeTests
+{
+    [Fact]
+    public void Runs() => Assert.True(true);
+}
