@@ -9,7 +9,13 @@ public static class SyvoliaStub
     {
         var builder = WebApplication.CreateBuilder(args);
         builder.Logging.ClearProviders();
+        builder.Services.AddSingleton<UploadSessions>();
         var app = builder.Build();
+        app.MapUploads();
+        app.MapChamados();
+        app.MapCapturas();
+        app.MapAtualizacoes();
+        app.MapInstalacoes();
         return app;
     }
 

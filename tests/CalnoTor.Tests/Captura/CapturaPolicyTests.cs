@@ -5,10 +5,12 @@ namespace CalnoTor.Tests.Captura;
 public class CapturaPolicyTests
 {
     [Fact]
-    public void RecordsAllMonitorsWithEnoughRam() => Assert.Equal(3, CapturaPolicy.AllowedMonitors(16384, 4000, 3));
-
-    [Fact]
-    public void LowTotalRamRecordsOneMonitor() => Assert.Equal(1, CapturaPolicy.AllowedMonitors(CapturaPolicy.LowRamTotalMb, 2000, 2));
+    public void AllowedMonitorsFollowsFreeAndTotalRam()
+    {
+        Assert.Equal(3, CapturaPolicy.AllowedMonitors(16384, 4000, 3));
+        Assert.Equal(1, CapturaPolicy.AllowedMonitors(CapturaPolicy.LowRamTotalMb, 2000, 2));
+        Assert.Equal(2, CapturaPolicy.AllowedMonitors(0, 0, 2));
+    }
 
     [Fact]
     public void BlocksWithoutMonitorOrFreeRam()
@@ -16,7 +18,4 @@ public class CapturaPolicyTests
         Assert.Equal(0, CapturaPolicy.AllowedMonitors(16384, 4000, 0));
         Assert.Equal(0, CapturaPolicy.AllowedMonitors(16384, CapturaPolicy.MinFreeRamMb - 1, 2));
     }
-
-    [Fact]
-    public void UnknownRamDoesNotBlock() => Assert.Equal(2, CapturaPolicy.AllowedMonitors(0, 0, 2));
 }

@@ -6,39 +6,37 @@ public sealed class PendingCapturaStoreTests : IDisposable
 {
     private static readonly DateTimeOffset Now = new(2025, 3, 10, 12, 0, 0, TimeSpan.Zero);
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "calnotor-capturas-" + Guid.NewGuid().ToString("N"));
+    private readonly PendingCapturaStore _store;
 
-    public void Dispose()
+    public PendingCapturaStoreTests()
     {
-        if (Directory.Exists(_dir))
-        {
-            Directory.Delete(_dir, true);
-        }
+        _store = new PendingCapturaStore(_dir, maxTotalBytes: 250);
     }
 
-    private PendingCaptura Save(PendingCapturaStore store, string id, DateTimeOffset at, long size = 10, int monitors = 1)
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    private PendingCaptura Save(string id, DateTimeOffset at, long size = 10, int monitors = 1)
     {
         Directory.CreateDirectory(_dir);
         var captura = new PendingCaptura { CapturaId = id, Token = "t", RecordedAt = at };
         for (var i = 0; i < monitors; i++)
         {
-            var path = store.NewVideoPath(id, i);
-            File.WriteAllText(path, "mp4");
-            captura.Monitores.Add(new PendingCapturaMonitor { VideoPath = path, Indice = i, SizeBytes = size });
+            File.WriteAllText(_store.NewVideoPath(id, i), "mp4");
+            captura.Monitores.Add(new PendingCapturaMonitor { VideoPath = _store.NewVideoPath(id, i), Indice = i, SizeBytes = size });
         }
 
-        store.Save(captura);
+        _store.Save(captura);
         return captura;
     }
 
     [Fact]
     public void LoadAllReturnsOldestFirstAndDropsMonitorsWhoseVideoIsGone()
     {
-        var store = new PendingCapturaStore(_dir);
-        Save(store, "b", Now);
-        var older = Save(store, "a", Now.AddHours(-1), monitors: 2);
-        File.Delete(older.Monitores[1].VideoPath);
+        Assert.Empty(_store.LoadAll());
+        Save("b", Now);
+        File.Delete(Save("a", Now.AddHours(-1), monitors: 2).Monitores[1].VideoPath);
 
-        var loaded = store.LoadAll();
+        var loaded = _store.LoadAll();
 
         Assert.Equal(new[] { "a", "b" }, loaded.Select(c => c.CapturaId));
         Assert.Equal(0, Assert.Single(loaded[0].Monitores).Indice);
@@ -47,26 +45,20 @@ public sealed class PendingCapturaStoreTests : IDisposable
     [Fact]
     public void LoadAllRemovesOrphanAndCorruptStates()
     {
-        var store = new PendingCapturaStore(_dir);
-        Assert.Empty(store.LoadAll());
-        var gone = Save(store, "gone", Now);
-        File.Delete(gone.Monitores[0].VideoPath);
+        File.Delete(Save("gone", Now).Monitores[0].VideoPath);
         File.WriteAllText(Path.Combine(_dir, "bad.json"), "{ truncado");
 
-        Assert.Empty(store.LoadAll());
+        Assert.Empty(_store.LoadAll());
         Assert.Empty(Directory.GetFiles(_dir, "*.json"));
     }
 
     [Fact]
     public void PruneDeletesCapturasOlderThanMaxAge()
     {
-        var store = new PendingCapturaStore(_dir);
-        var old = Save(store, "old", Now - PendingCapturaStore.MaxAge - TimeSpan.FromMinutes(1));
-        Save(store, "new", Now.AddDays(-1));
+        var old = Save("old", Now - PendingCapturaStore.MaxAge - TimeSpan.FromMinutes(1));
+        Save("new", Now.AddDays(-1));
 
-        var kept = store.Prune(Now);
-
-        Assert.Equal("new", Assert.Single(kept).CapturaId);
+        Assert.Equal("new", Assert.Single(_store.Prune(Now)).CapturaId);
         Assert.False(File.Exists(old.Monitores[0].VideoPath));
         Assert.False(File.Exists(Path.Combine(_dir, "old.json")));
     }
@@ -74,28 +66,22 @@ public sealed class PendingCapturaStoreTests : IDisposable
     [Fact]
     public void PruneDropsOldestUntilUnderTotalSize()
     {
-        var store = new PendingCapturaStore(_dir, maxTotalBytes: 250);
-        Save(store, "c1", Now.AddHours(-3), size: 100);
-        Save(store, "c2", Now.AddHours(-2), size: 100);
-        Save(store, "c3", Now.AddHours(-1), size: 50, monitors: 2);
+        Save("c1", Now.AddHours(-3), size: 100);
+        Save("c2", Now.AddHours(-2), size: 100);
+        Save("c3", Now.AddHours(-1), size: 50, monitors: 2);
 
-        var kept = store.Prune(Now);
-
-        Assert.Equal(new[] { "c2", "c3" }, kept.Select(c => c.CapturaId));
-        Assert.Equal(new[] { "c2", "c3" }, store.LoadAll().Select(c => c.CapturaId));
+        Assert.Equal(new[] { "c2", "c3" }, _store.Prune(Now).Select(c => c.CapturaId));
+        Assert.Equal(new[] { "c2", "c3" }, _store.LoadAll().Select(c => c.CapturaId));
     }
 
     [Fact]
     public void DeleteOrphanVideosKeepsOnlyListedPaths()
     {
-        var store = new PendingCapturaStore(_dir);
-        var kept = Save(store, "k", Now);
-        var orphan = store.NewVideoPath("x", 0);
-        File.WriteAllText(orphan, "mp4");
+        var kept = Save("k", Now).Monitores[0].VideoPath;
+        File.WriteAllText(_store.NewVideoPath("x", 0), "mp4");
 
-        store.DeleteOrphanVideos(new[] { kept.Monitores[0].VideoPath.ToUpperInvariant() });
+        _store.DeleteOrphanVideos(new[] { kept.ToUpperInvariant() });
 
-        Assert.True(File.Exists(kept.Monitores[0].VideoPath));
-        Assert.False(File.Exists(orphan));
+        Assert.Equal(new[] { kept }, Directory.GetFiles(_dir, "*.mp4"));
     }
 }

@@ -1,4 +1,5 @@
 using CalnoTor.Core.Debug;
+using Xunit;
 
 namespace CalnoTor.Tests.Core;
 

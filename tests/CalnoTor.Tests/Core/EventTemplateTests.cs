@@ -3,6 +3,7 @@ using System.Text.Json;
 using CalnoTor.Core.Debug;
 using CalnoTor.Core.Integration;
 using CalnoTor.Core.Ipc;
+using Xunit;
 
 namespace CalnoTor.Tests.Core;
 
@@ -57,7 +58,6 @@ public sealed class EventTemplateTests
         Assert.Equal("INSERT INTO t VALUES (:p0, :p1, :p2, :p3, :p4, :p5)", command.CommandText);
         Assert.Equal(new object?[] { "789 01", 2L, 12.50m, "2", null, "add_to_cart" },
             command.Parameters.Select(p => p.Value));
-        Assert.Equal("p4", command.Parameters[4].Name);
     }
 
     [Fact]

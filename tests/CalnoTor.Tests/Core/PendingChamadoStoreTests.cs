@@ -1,4 +1,5 @@
 using CalnoTor.Core.Chamado;
+using Xunit;
 
 namespace CalnoTor.Tests.Core;
 

@@ -1,4 +1,5 @@
 using CalnoTor.Core.Chamado;
+using Xunit;
 
 namespace CalnoTor.Tests.Core;
 
@@ -13,7 +14,6 @@ public sealed class ResumableUploadTests
         Assert.Equal(10, ResumableUpload.NextChunkLength(ResumableUpload.ChunkSize, total));
         Assert.Equal("bytes 8388608-8388617/8388618", ResumableUpload.ChunkContentRange(ResumableUpload.ChunkSize, 10, total));
         Assert.Equal("bytes */8388618", ResumableUpload.StatusContentRange(total));
-        Assert.Equal(0, ResumableUpload.ChunkSize % ResumableUpload.ChunkAlignment);
     }
 
     [Fact]

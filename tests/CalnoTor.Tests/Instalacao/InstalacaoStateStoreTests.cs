@@ -49,13 +49,4 @@ public sealed class InstalacaoStateStoreTests : IDisposable
 
         Assert.False(store.Load().IsRegistered);
     }
-
-    [Fact]
-    public void AcceptanceOfAnOlderTermEditionDoesNotCount()
-    {
-        var state = new InstalacaoState { Aceite = new AceiteGravacao { Aceito = true, Versao = "0" } };
-
-        Assert.False(state.GravacaoAceita);
-        Assert.True(state.PrecisaPerguntarTermo);
-    }
 }

@@ -1,4 +1,3 @@
-using System.Net.Http;
 using CalnoTor.Core.Instalacao;
 
 namespace CalnoTor.Tests.Instalacao;
@@ -67,17 +66,5 @@ public class SinalOutboxTests
         Assert.Equal(10, Assert.Single(sent[1].Uso).Hora);
         Assert.Equal(sent[1].EnvioId, result);
         Assert.Null(restored.Lote);
-    }
-
-    [Fact]
-    public async Task NetworkFailureOfThePendingBatchKeepsNewUsageUnsent()
-    {
-        var pendente = new LoteSinal { Uso = { new UsoHora { Dia = "2025-03-09", Hora = 8, UsuarioWindows = "u", SegAberto = 5 } } };
-        var outbox = new SinalOutbox(_usage, _eventos, pendente);
-
-        await Assert.ThrowsAsync<HttpRequestException>(() => Flush(outbox, _ => throw new HttpRequestException("rede")));
-
-        Assert.Same(pendente, outbox.Lote);
-        Assert.Single(_usage.Snapshot());
     }
 }

@@ -34,23 +34,19 @@ public class ConnectorConfigFileTests
         Assert.Equal("t", parsed.Token);
     }
 
-    [Fact]
-    public void ParseRefusesTheInstallerPlaceholder()
-    {
-        var ex = Assert.Throws<InvalidOperationException>(() => ConnectorConfigFile.Parse(
-            $$"""{"Connector":{"RelayUrl":"wss://r","Token":"t","Targets":{"erp":"{{ConnectorConfigFile.AddressPlaceholder}}"}}}"""));
+    private static string Refused(string json) =>
+        Assert.Throws<InvalidOperationException>(() => ConnectorConfigFile.Parse(json)).Message;
 
-        Assert.Contains("\"erp\"", ex.Message);
-    }
+    [Fact]
+    public void ParseRefusesTheInstallerPlaceholder() => Assert.Contains("\"erp\"", Refused(
+        """{"Connector":{"RelayUrl":"wss://r","Token":"t","Targets":{"erp":"ip_do_banco:porta"}}}"""));
 
     [Fact]
     public void ParseExplainsBrokenFiles()
     {
-        Assert.Contains("JSON válido", Assert.Throws<InvalidOperationException>(() => ConnectorConfigFile.Parse("{ nada")).Message);
-        Assert.Contains("objeto", Assert.Throws<InvalidOperationException>(() => ConnectorConfigFile.Parse("[]")).Message);
-        Assert.Contains("Token precisa ser um texto", Assert.Throws<InvalidOperationException>(
-            () => ConnectorConfigFile.Parse("""{"RelayUrl":"wss://r","Token":5}""")).Message);
-        Assert.Contains("Token não configurado", Assert.Throws<InvalidOperationException>(
-            () => ConnectorConfigFile.Parse("""{"RelayUrl":"wss://r","Targets":{"db":"h:1"}}""")).Message);
+        Assert.Contains("JSON válido", Refused("{ nada"));
+        Assert.Contains("objeto", Refused("[]"));
+        Assert.Contains("Token precisa ser um texto", Refused("""{"RelayUrl":"wss://r","Token":5}"""));
+        Assert.Contains("Token não configurado", Refused("""{"RelayUrl":"wss://r","Targets":{"db":"h:1"}}"""));
     }
 }

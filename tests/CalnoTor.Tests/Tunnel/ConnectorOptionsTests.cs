@@ -47,17 +47,11 @@ public class ConnectorOptionsTests
     }
 
     [Fact]
-    public void TargetEndpointReadsHostPortAndBracketedIpv6()
+    public void TargetEndpointReadsOnlyHostPort()
     {
         Assert.True(TargetEndpoint.TryParse(" db.local:5432 ", out var host));
-        Assert.Equal("db.local:5432", host!.ToString());
         Assert.True(TargetEndpoint.TryParse("[::1]:3050", out var ipv6));
-        Assert.Equal(("::1", "[::1]:3050"), (ipv6!.Host, ipv6.ToString()));
-    }
-
-    [Fact]
-    public void TargetEndpointRefusesWhatIsNotHostPort()
-    {
+        Assert.Equal(("db.local:5432", "::1", "[::1]:3050"), (host!.ToString(), ipv6!.Host, ipv6.ToString()));
         foreach (var value in new[] { "", "db.local", "db.local:0", "db.local:70000", "db.local:1/x", "u@db.local:1" })
         {
             Assert.False(TargetEndpoint.TryParse(value, out _), value);

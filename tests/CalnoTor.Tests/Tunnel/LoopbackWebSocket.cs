@@ -7,25 +7,15 @@ using Microsoft.Extensions.Logging;
 
 namespace CalnoTor.Tests.Tunnel;
 
-/// <summary>Par de WebSockets reais: Kestrel em 127.0.0.1 numa porta livre de um lado, ClientWebSocket do outro.</summary>
-internal sealed class LoopbackWebSocket : IAsyncDisposable
+/// <summary>Par de WebSockets reais: Kestrel em 127.0.0.1 (porta livre) e um ClientWebSocket.</summary>
+internal sealed class LoopbackWebSocket(WebApplication app, TaskCompletionSource release, WebSocket server, ClientWebSocket client)
+    : IAsyncDisposable
 {
-    private readonly WebApplication _app;
-    private readonly TaskCompletionSource _release;
+    public WebSocket Server => server;
 
-    private LoopbackWebSocket(WebApplication app, TaskCompletionSource release, WebSocket server, ClientWebSocket client)
-    {
-        _app = app;
-        _release = release;
-        Server = server;
-        Client = client;
-    }
+    public ClientWebSocket Client => client;
 
-    public WebSocket Server { get; }
-
-    public ClientWebSocket Client { get; }
-
-    public static CancellationToken Timeout() => new CancellationTokenSource(TimeSpan.FromSeconds(10)).Token;
+    public static CancellationToken Timeout() => new CancellationTokenSource(10_000).Token;
 
     public static async Task<LoopbackWebSocket> OpenAsync()
     {
@@ -42,19 +32,16 @@ internal sealed class LoopbackWebSocket : IAsyncDisposable
             await release.Task;
         });
         await app.StartAsync();
-
         var client = new ClientWebSocket();
-        await client.ConnectAsync(new Uri(app.Urls.First().Replace("http://", "ws://")), Timeout());
+        await client.ConnectAsync(new Uri(app.Urls.First().Replace("http:", "ws:")), Timeout());
         return new LoopbackWebSocket(app, release, await accepted.Task.WaitAsync(Timeout()), client);
     }
 
     public async ValueTask DisposeAsync()
     {
-        Client.Abort();
-        Client.Dispose();
-        Server.Abort();
-        _release.TrySetResult();
-        await _app.StopAsync(Timeout());
-        await _app.DisposeAsync();
+        client.Dispose();
+        server.Abort();
+        release.TrySetResult();
+        await app.DisposeAsync();
     }
 }

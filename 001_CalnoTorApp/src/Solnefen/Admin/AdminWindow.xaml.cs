@@ -1029,6 +1029,39 @@ public partial class AdminWindow : Window
         }
     }
 
+    private void RefreshConnectorStatus()
+    {
+        var report = _connector.ReadStatus();
+        if (report is null)
+        {
+            ConnectorStatusText.Text = "Nenhum conector instalado nesta máquina.";
+        }
+        else
+        {
+            var estado = report.State switch
+            {
+                ConnectorState.Starting => "Iniciando",
+                ConnectorState.Connecting => "Conectando ao Syvolia",
+                ConnectorState.Connected => "Conectado",
+                ConnectorState.Reconnecting => "Reconectando",
+                ConnectorState.Stopped => "Parado",
+                _ => report.State.ToString(),
+            };
+            var idade = TimeSpan.FromSeconds(Math.Max(0, (DateTimeOffset.UtcNow - report.UpdatedAt).TotalSeconds));
+            var ha = idade.TotalMinutes < 1 ? $"{(int)idade.TotalSeconds} s"
+                : idade.TotalHours < 1 ? $"{(int)idade.TotalMinutes} min"
+                : $"{(int)idade.TotalHours} h";
+            ConnectorStatusText.Text = $"{estado}{(report.Tenant is null ? "" : $" · tenant {report.Tenant}")}"
+                + $" · {report.ActiveStreams} conexões ativas · relatório de {ha} atrás"
+                + (report.LastError is null ? "" : $"{Environment.NewLine}Último erro: {report.LastError}");
+        }
+
+        var installed = report is not null;
+        ConnectorInstallButton.IsEnabled = !_connectorBusy && !installed;
+        ConnectorTestButton.IsEnabled = !_connectorBusy && !installed;
+        ConnectorRemoveButton.IsEnabled = !_connectorBusy && installed;
+    }
+
     private void OnOpenConfigFolderClick(object sender, RoutedEventArgs e)
     {
         if (File.Exists(_configFilePath))

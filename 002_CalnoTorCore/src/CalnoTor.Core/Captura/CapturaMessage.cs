@@ -58,10 +58,10 @@ public sealed record CapturaMessage(string Action, string CapturaId, string? Tok
             return false;
         }
 
-        var fps = root.TryGetProperty("fps", out var fpsEl) && fpsEl.TryGetInt32(out var fpsValue)
+        var fps = root.TryGetProperty("fps", out var fpsEl) && fpsEl.ValueKind == JsonValueKind.Number && fpsEl.TryGetInt32(out var fpsValue)
             ? fpsValue
             : 2;
-        var maxSeg = root.TryGetProperty("maxSeg", out var maxEl) && maxEl.TryGetInt32(out var segValue)
+        var maxSeg = root.TryGetProperty("maxSeg", out var maxEl) && maxEl.ValueKind == JsonValueKind.Number && maxEl.TryGetInt32(out var segValue)
             ? segValue
             : (int)MaxAllowedDuration.TotalSeconds;
         message = new CapturaMessage(

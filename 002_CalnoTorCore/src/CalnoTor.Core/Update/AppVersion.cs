@@ -13,7 +13,7 @@ namespace CalnoTor.Core.Update;
 public static class AppVersion
 {
     private static readonly Regex ManifestFormat = new(
-        @"^(?<major>\d+)\.(?<minor>\d+)(\.(?<build>\d+))?(-beta\.(?<beta>[1-9]\d*))?$",
+        @"^(?<major>\d+)\.(?<minor>\d+)\.(?<build>\d+)(-beta\.(?<beta>[1-9]\d*))?$",
         RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
 
     /// <summary>Ordena as versões: major, minor e build; no mesmo build, os betas antes do lançamento.</summary>
@@ -57,17 +57,13 @@ public static class AppVersion
         var match = ManifestFormat.Match(text?.Trim() ?? string.Empty);
         if (!match.Success
             || !int.TryParse(match.Groups["major"].Value, NumberStyles.None, CultureInfo.InvariantCulture, out var major)
-            || !int.TryParse(match.Groups["minor"].Value, NumberStyles.None, CultureInfo.InvariantCulture, out var minor))
+            || !int.TryParse(match.Groups["minor"].Value, NumberStyles.None, CultureInfo.InvariantCulture, out var minor)
+            || !int.TryParse(match.Groups["build"].Value, NumberStyles.None, CultureInfo.InvariantCulture, out var build))
         {
             return false;
         }
 
-        int build = 0, beta = 0;
-        if (match.Groups["build"].Success
-            && !int.TryParse(match.Groups["build"].Value, NumberStyles.None, CultureInfo.InvariantCulture, out build))
-        {
-            return false;
-        }
+        int beta = 0;
         if (match.Groups["beta"].Success
             && !int.TryParse(match.Groups["beta"].Value, NumberStyles.None, CultureInfo.InvariantCulture, out beta))
         {

@@ -8,17 +8,23 @@ public sealed record UpdateFeed(string Name, string Url, bool IsBeta);
 /// </summary>
 public static class UpdateFeeds
 {
-    /// <summary>Raiz de todos os feeds.</summary>
-    public const string BaseUrl = "https://updates.example/downloads/calnotor";
+    /// <summary>Variável de ambiente que troca a raiz dos feeds (um servidor nesta máquina).</summary>
+    public const string BaseUrlVariable = "CALNOTOR_UPDATE_URL";
+
+    /// <summary>Raiz de todos os feeds, lida a cada consulta.</summary>
+    public static string BaseUrl =>
+        Environment.GetEnvironmentVariable(BaseUrlVariable)?.TrimEnd('/') is { Length: > 0 } url
+            ? url
+            : "https://updates.example/downloads/calnotor";
 
     /// <summary>O feed estável.</summary>
-    public static UpdateFeed Stable { get; } = new(
+    public static UpdateFeed Stable => new(
         Name: "update.json",
         Url: $"{BaseUrl}/update.json",
         IsBeta: false);
 
     /// <summary>O feed do build BETA.</summary>
-    public static UpdateFeed Beta { get; } = new(
+    public static UpdateFeed Beta => new(
         Name: "update-beta.json",
         Url: $"{BaseUrl}/update-beta.json",
         IsBeta: true);
