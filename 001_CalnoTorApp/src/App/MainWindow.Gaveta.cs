@@ -37,10 +37,15 @@ public partial class MainWindow
     /// <summary>Na Gaveta, vigia a janela da frente; no Fixo, o painel fica sempre aberto.</summary>
     private void ApplyGavetaMode()
     {
-        var gaveta = _mode == OverlapMitigationMode.AutoHide;
+        var gaveta = _mode == OverlapMitigationMode.AutoHideOnOverlap;
         PinButton.Visibility = gaveta ? Visibility.Visible : Visibility.Collapsed;
         if (gaveta)
         {
+            if (!_overlapTimer.IsEnabled)
+            {
+                _lastForeground = GetForegroundWindow();
+            }
+
             _overlapTimer.Start();
             PlaceTab();
         }
@@ -156,7 +161,7 @@ public partial class MainWindow
     /// <summary>Mensagem SSE da página com o painel recolhido: abre, ou pisca a aba e avisa no intervalo configurado.</summary>
     private void OnPageActivity()
     {
-        if (_mode != OverlapMitigationMode.AutoHide || !_collapsed)
+        if (_mode != OverlapMitigationMode.AutoHideOnOverlap || !_collapsed)
         {
             return;
         }

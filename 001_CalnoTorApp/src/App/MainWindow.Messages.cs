@@ -58,7 +58,8 @@ public partial class MainWindow
                 WindowsNotificationService.Show(message.Text("titulo") ?? "Solnefen", message.Text("mensagem") ?? string.Empty);
                 break;
             case WebMessageTypes.OpenChamado:
-                OpenChamadoFlow();
+                // Diálogo modal dentro de um evento do WebView2 trava a página: abre depois do evento.
+                Dispatcher.InvokeAsync(OpenChamadoFlow);
                 break;
             case WebMessageTypes.Captura:
                 OnCapturaMessage(message.Root);
@@ -91,7 +92,7 @@ public partial class MainWindow
             return;
         }
 
-        if (_config.Erp.CaptureMode == CartCaptureMode.Local)
+        if (_config.Erp.CaptureMode == CartCaptureMode.LocalIntegration)
         {
             _webViewHost.EnableNetworkCapture();
             _localCaptureScriptId ??= await _webViewHost.EnableLocalCaptureAsync();
@@ -112,7 +113,7 @@ public partial class MainWindow
     {
         _lastClick = click;
         var erp = _config.Erp;
-        if (erp.CaptureMode != CartCaptureMode.Local)
+        if (erp.CaptureMode != CartCaptureMode.LocalIntegration)
         {
             return;
         }

@@ -91,7 +91,7 @@ public partial class MainWindow
             && _hotkeyHeldKeys.All(vk => (GetAsyncKeyState(vk) & 0x8000) != 0))
         {
             handled = true;
-            OpenSettings(askPassword: true);
+            Dispatcher.InvokeAsync(() => OpenSettings(askPassword: true));
         }
 
         return IntPtr.Zero;

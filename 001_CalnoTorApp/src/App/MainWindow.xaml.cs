@@ -12,6 +12,7 @@ using CalnoTor.App.Ipc;
 using CalnoTor.App.Shell;
 using CalnoTor.App.Update;
 using CalnoTor.App.WebView;
+using CalnoTor.Core;
 using CalnoTor.Core.Captura;
 using CalnoTor.Core.Config;
 using CalnoTor.Core.Debug;
@@ -125,6 +126,21 @@ public partial class MainWindow : Window
         _instalacao.Start();
         ReportUsage();
 
+        try
+        {
+            await _webViewHost.InitializeAsync(detectSseActivity: true);
+            ApplyTheme(_config.Theme);
+            await ApplyCaptureModeAsync();
+            await ExposeWidgetInfoAsync();
+            _webViewHost.Navigate(_pendingLink is { } link ? LinkToUrl(link) : HomeUrlPolicy.Resolve(_config));
+            _pendingLink = null;
+        }
+        catch (Exception ex)
+        {
+            Log(LogCategory.Erro, $"O WebView2 não iniciou: {ex}");
+            ShowResult(IntegrationResult.Fail("Não foi possível abrir o Syvolia", "O WebView2 não iniciou neste computador. Veja o console de debug."));
+        }
+
         if (!_config.SetupCompleted && OpenSettings(askPassword: false) is { } setup)
         {
             setup.Closed += (_, _) => AskRecordingConsent();
@@ -133,23 +149,6 @@ public partial class MainWindow : Window
         {
             AskRecordingConsent();
         }
-
-        try
-        {
-            await _webViewHost.InitializeAsync(detectSseActivity: true);
-        }
-        catch (Exception ex)
-        {
-            Log(LogCategory.Erro, $"O WebView2 não iniciou: {ex}");
-            ShowResult(IntegrationResult.Fail("Não foi possível abrir o Syvolia", "O WebView2 não iniciou neste computador. Veja o console de debug."));
-            return;
-        }
-
-        ApplyTheme(_config.Theme);
-        await ApplyCaptureModeAsync();
-        await ExposeWidgetInfoAsync();
-        _webViewHost.Navigate(_pendingLink is { } link ? LinkToUrl(link) : HomeUrlPolicy.Resolve(_config));
-        _pendingLink = null;
     }
 
     /// <summary>Pergunta uma vez, onde dá pra gravar a tela, se o computador aceita a gravação para suporte.</summary>
@@ -200,7 +199,7 @@ public partial class MainWindow : Window
             ? OverlapMitigationPolicy.ForMonitorWidth(monitor.Bounds.Width)
             : _config.OverlapMitigation;
 
-        if (_mode == OverlapMitigationMode.AutoHide)
+        if (_mode == OverlapMitigationMode.AutoHideOnOverlap)
         {
             _appBar.Unregister();
             _appBar.PositionFloating(monitor.WorkArea, width, _config.Side);
@@ -235,7 +234,7 @@ public partial class MainWindow : Window
                 || s.EndsWith("/Themes/Dark.xaml", StringComparison.OrdinalIgnoreCase)));
         if (current is not null && !current.Source.OriginalString.EndsWith("/" + fileName, StringComparison.OrdinalIgnoreCase))
         {
-            var source = new Uri(((IUriContext)current).BaseUri ?? new Uri("pack://application:,,,/"), current.Source);
+            var source = new Uri(((IUriContext)current).BaseUri ?? new Uri("pack://application:,,,/src/App/App.xaml"), current.Source);
             dictionaries[dictionaries.IndexOf(current)] = new ResourceDictionary { Source = new Uri(source, fileName) };
         }
 

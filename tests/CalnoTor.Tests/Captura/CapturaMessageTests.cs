@@ -6,53 +6,34 @@ namespace CalnoTor.Tests.Captura;
 public class CapturaMessageTests
 {
     private const string Id = "0F8FAD5B-D9CB-469F-A165-70867728950E";
+    private const string Lower = "0f8fad5b-d9cb-469f-a165-70867728950e";
 
-    private static CapturaMessage? Parse(string json)
-    {
-        Assert.True(CapturaMessage.TryParse(JsonDocument.Parse(json).RootElement, out var message));
-        return message;
-    }
-
-    private static bool Refuses(string json) => !CapturaMessage.TryParse(JsonDocument.Parse(json).RootElement, out _);
+    private static CapturaMessage? Parse(string json) =>
+        CapturaMessage.TryParse(JsonDocument.Parse(json).RootElement, out var message) ? message : null;
 
     [Fact]
-    public void StartLowercasesIdAndClampsFpsAndDuration()
-    {
-        var msg = Parse($$"""{"action":"start","capturaId":"{{Id}}","token":"t","fps":9,"maxSeg":10}""")!;
-
-        Assert.True(msg.IsStart);
-        Assert.Equal(Id.ToLowerInvariant(), msg.CapturaId);
-        Assert.Equal("t", msg.Token);
-        Assert.Equal(CapturaMessage.MaxAllowedFramesPerSecond, msg.FramesPerSecond);
-        Assert.Equal(TimeSpan.FromMinutes(1), msg.MaxDuration);
-    }
+    public void StartLowercasesIdAndClampsFpsAndDuration() => Assert.Equal(
+        new CapturaMessage("start", Lower, "t", CapturaMessage.MaxAllowedFramesPerSecond, TimeSpan.FromMinutes(1)),
+        Parse($$"""{"action":"start","capturaId":"{{Id}}","token":"t","fps":9,"maxSeg":10}"""));
 
     [Fact]
-    public void StartWithoutFpsOrMaxSegTakesDefaults()
-    {
-        var msg = Parse($$"""{"action":"start","capturaId":"{{Id}}","token":"t","fps":"x"}""")!;
-
-        Assert.Equal(2, msg.FramesPerSecond);
-        Assert.Equal(CapturaMessage.MaxAllowedDuration, msg.MaxDuration);
-    }
+    public void StartWithoutUsableFpsOrMaxSegTakesDefaults() => Assert.Equal(
+        new CapturaMessage("start", Lower, "t", 2, CapturaMessage.MaxAllowedDuration),
+        Parse($$"""{"action":"start","capturaId":"{{Id}}","token":"t","fps":"x"}"""));
 
     [Fact]
-    public void StopNeedsOnlyActionAndId()
-    {
-        var msg = Parse($$"""{"action":"stop","capturaId":"{{Id}}"}""")!;
-
-        Assert.False(msg.IsStart);
-        Assert.Null(msg.Token);
-    }
+    public void StopNeedsOnlyActionAndId() => Assert.Equal(
+        new CapturaMessage("stop", Lower, null, 0, TimeSpan.Zero),
+        Parse($$"""{"action":"stop","capturaId":"{{Id}}"}"""));
 
     [Fact]
     public void RefusesMalformedMessages()
     {
-        Assert.True(Refuses("[]"));
-        Assert.True(Refuses($$"""{"action":"pause","capturaId":"{{Id}}","token":"t"}"""));
-        Assert.True(Refuses("""{"action":"stop","capturaId":"../etc"}"""));
-        Assert.True(Refuses($$"""{"action":"stop","capturaId":1}"""));
-        Assert.True(Refuses($$"""{"action":"start","capturaId":"{{Id}}"}"""));
-        Assert.True(Refuses($$"""{"action":"start","capturaId":"{{Id}}","token":"{{new string('a', 201)}}"}"""));
+        Assert.Null(Parse("[]"));
+        Assert.Null(Parse($$"""{"action":"pause","capturaId":"{{Id}}","token":"t"}"""));
+        Assert.Null(Parse("""{"action":"stop","capturaId":"../etc"}"""));
+        Assert.Null(Parse("""{"action":"stop","capturaId":1}"""));
+        Assert.Null(Parse($$"""{"action":"start","capturaId":"{{Id}}"}"""));
+        Assert.Null(Parse($$"""{"action":"start","capturaId":"{{Id}}","token":"{{new string('a', 201)}}"}"""));
     }
 }

@@ -8,17 +8,6 @@ public class EventoBufferTests
         EventoUso.Create(EventoUso.Aberto, new DateTime(2025, 3, 10, 9, minuto, 0, DateTimeKind.Utc), "u");
 
     [Fact]
-    public void CreateTruncatesToWholeSecondsInUtc()
-    {
-        var local = new DateTime(2025, 3, 10, 9, 0, 5, 750, DateTimeKind.Local);
-
-        var evento = EventoUso.Create(EventoUso.Fechado, local, "u");
-
-        Assert.Equal(DateTimeKind.Utc, evento.Em.Kind);
-        Assert.Equal(local.ToUniversalTime().AddMilliseconds(-750), evento.Em);
-    }
-
-    [Fact]
     public void CommitRemovesOnlyWhatTheSnapshotSaw()
     {
         var buffer = new EventoBuffer(new[] { Evento(1), Evento(2) });

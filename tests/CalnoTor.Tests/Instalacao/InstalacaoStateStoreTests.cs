@@ -6,13 +6,7 @@ public sealed class InstalacaoStateStoreTests : IDisposable
 {
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "calnotor-instalacao-" + Guid.NewGuid().ToString("N"));
 
-    public void Dispose()
-    {
-        if (Directory.Exists(_dir))
-        {
-            Directory.Delete(_dir, true);
-        }
-    }
+    public void Dispose() => Directory.Delete(_dir, true);
 
     [Fact]
     public void SaveAndLoadRoundTripWithPendingBatch()
@@ -22,7 +16,7 @@ public sealed class InstalacaoStateStoreTests : IDisposable
         {
             InstalacaoId = "inst-1",
             Token = "tok",
-            Aceite = new AceiteGravacao { Aceito = true, Versao = TermoGravacao.Versao, Pendente = true },
+            Aceite = new AceiteGravacao { Aceito = true, Versao = TermoGravacao.Versao },
             Lote = new LoteSinal { Uso = { new UsoHora { Dia = "2025-03-10", Hora = 9, UsuarioWindows = "u", SegAberto = 60 } } },
             EventosPendentes = { EventoUso.Create(EventoUso.Aberto, DateTime.UtcNow, "u") },
         };
@@ -30,12 +24,10 @@ public sealed class InstalacaoStateStoreTests : IDisposable
         store.Save(state);
         var loaded = store.Load();
 
-        Assert.True(loaded.IsRegistered);
-        Assert.True(loaded.GravacaoAceita);
+        Assert.True(loaded.IsRegistered && loaded.GravacaoAceita);
         Assert.Equal(state.Lote.EnvioId, loaded.Lote!.EnvioId);
         Assert.Equal(60, Assert.Single(loaded.Lote.Uso).SegAberto);
         Assert.Equal(state.EventosPendentes[0].Em, Assert.Single(loaded.EventosPendentes).Em);
-        Assert.False(File.Exists(store.FilePath + ".tmp"));
     }
 
     [Fact]

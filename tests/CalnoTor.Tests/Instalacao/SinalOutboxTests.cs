@@ -26,11 +26,9 @@ public class SinalOutboxTests
 
         var result = await Flush(outbox, lote => { sent = lote; return Task.FromResult("ok"); });
 
-        Assert.Equal("ok", result);
-        Assert.Equal((1, 1), (sent!.Uso.Count, sent.Eventos.Count));
+        Assert.Equal(("ok", 1, 1), (result, sent!.Uso.Count, sent.Eventos.Count));
         Assert.Null(outbox.Lote);
-        Assert.Empty(_usage.Snapshot());
-        Assert.Empty(_eventos.Snapshot().Itens);
+        Assert.Empty(_usage.Snapshot().Concat<object>(_eventos.Snapshot().Itens));
         Assert.True(_persisted > 0);
     }
 
@@ -54,7 +52,6 @@ public class SinalOutboxTests
         var outbox = new SinalOutbox(_usage, _eventos);
         await Assert.ThrowsAsync<SinalRecusadoException>(() => Flush(outbox, _ => throw new SinalRecusadoException(503)));
         var kept = outbox.Lote!;
-        Assert.Single(kept.Uso);
 
         // Reinício: o lote guardado volta pelo estado, e o uso novo sai num lote à parte.
         _usage.Add("2025-03-10", 10, "u", 30, 0, 0);

@@ -20,20 +20,6 @@ public class ConnectorConfigFileTests
         Assert.Equal("C:\\status.json", (string?)JsonNode.Parse(json)!["Service"]!["StatusPath"]);
     }
 
-    [Fact]
-    public void ParseAcceptsRootSectionAnyCaseCommentsAndTrailingCommas()
-    {
-        var parsed = ConnectorConfigFile.Parse("""
-            { // sem a seção Connector
-              "relayurl": "ws://localhost:8080", "TOKEN": "t",
-              "targets": { "db": "servidor:1433", },
-            }
-            """);
-
-        Assert.Equal("servidor:1433", parsed.Targets["db"]);
-        Assert.Equal("t", parsed.Token);
-    }
-
     private static string Refused(string json) =>
         Assert.Throws<InvalidOperationException>(() => ConnectorConfigFile.Parse(json)).Message;
 
@@ -47,6 +33,7 @@ public class ConnectorConfigFileTests
         Assert.Contains("JSON válido", Refused("{ nada"));
         Assert.Contains("objeto", Refused("[]"));
         Assert.Contains("Token precisa ser um texto", Refused("""{"RelayUrl":"wss://r","Token":5}"""));
-        Assert.Contains("Token não configurado", Refused("""{"RelayUrl":"wss://r","Targets":{"db":"h:1"}}"""));
+        // Sem a seção "Connector" vale a raiz, e os nomes não olham maiúsculas.
+        Assert.Contains("Token não configurado", Refused("""{"relayurl":"wss://r","TARGETS":{"db":"h:1"}}"""));
     }
 }

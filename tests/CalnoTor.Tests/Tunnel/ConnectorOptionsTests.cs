@@ -19,17 +19,12 @@ public class ConnectorOptionsTests
     }
 
     [Fact]
-    public void ValidateReturnsRelayUriAndParsedTargets()
+    public void ValidateParsesRelayAndTargetsAndTakesWsOnlyOnLoopback()
     {
         var (relay, targets) = Valid().Validate();
 
         Assert.Equal(new Uri("wss://relay.example/v1"), relay);
         Assert.Equal(new TargetEndpoint("192.168.0.10", 3050), targets["firebird"]);
-    }
-
-    [Fact]
-    public void PlainWebSocketIsAcceptedOnlyForLoopback()
-    {
         Valid("ws://localhost:5000").Validate();
         Valid("ws://127.0.0.1:5000").Validate();
         Refused(o => o.RelayUrl = "ws://relay.example", "só é aceito pra localhost");

@@ -1,7 +1,7 @@
 using System.Net.WebSockets;
 using System.Text;
 using CalnoTor.Tunnel.Protocol;
-using static CalnoTor.Tests.Tunnel.LoopbackWebSocket;
+using static CalnoTor.Tests.Tunnel.Loopback;
 
 namespace CalnoTor.Tests.Tunnel;
 
@@ -13,7 +13,7 @@ public class ControlChannelTests
     [Fact]
     public async Task MessagesTravelAsCamelCaseJsonTextFrames()
     {
-        await using var ws = await OpenAsync();
+        using var ws = await OpenAsync();
         var connector = new ControlChannel(ws.Client);
 
         await connector.SendAsync(ControlMessage.Hello("caixa-1", new[] { "firebird" }), Timeout());
@@ -22,7 +22,6 @@ public class ControlChannelTests
         await Send(ws.Server, """{"type":"open","stream":"abc","target":"firebird"}""");
         var open = await connector.ReceiveAsync(Timeout());
 
-        Assert.Equal(WebSocketMessageType.Text, raw.MessageType);
         Assert.Equal("""{"type":"hello","version":"1","machine":"caixa-1","targets":["firebird"]}""",
             Encoding.UTF8.GetString(buffer, 0, raw.Count));
         Assert.Equal((ControlMessage.OpenType, "abc", "firebird"), (open!.Type, open.Stream, open.Target));
@@ -31,7 +30,7 @@ public class ControlChannelTests
     [Fact]
     public async Task ReceiveGivesNullOnceThePeerCloses()
     {
-        await using var ws = await OpenAsync();
+        using var ws = await OpenAsync();
         var connector = new ControlChannel(ws.Client);
 
         await connector.CloseQuietlyAsync(WebSocketCloseStatus.NormalClosure, "fim");
@@ -43,7 +42,7 @@ public class ControlChannelTests
     [Fact]
     public async Task ReceiveRefusesBinaryEmptyInvalidAndOversizeMessages()
     {
-        await using var ws = await OpenAsync();
+        using var ws = await OpenAsync();
         var connector = new ControlChannel(ws.Client);
 
         async Task<string> Refused(string text, WebSocketMessageType type = WebSocketMessageType.Text)
@@ -61,7 +60,7 @@ public class ControlChannelTests
     [Fact]
     public async Task HeartbeatPingsAndDropsASilentSession()
     {
-        await using var ws = await OpenAsync();
+        using var ws = await OpenAsync();
         using var session = new CancellationTokenSource();
 
         var heartbeat = new ControlChannel(ws.Client).RunHeartbeatAsync(

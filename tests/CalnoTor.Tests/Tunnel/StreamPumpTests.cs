@@ -1,26 +1,13 @@
-using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
 using CalnoTor.Tunnel.Protocol;
-using static CalnoTor.Tests.Tunnel.LoopbackWebSocket;
+using static CalnoTor.Tests.Tunnel.Loopback;
 
 namespace CalnoTor.Tests.Tunnel;
 
 public class StreamPumpTests
 {
-    /// <summary>TCP de loopback: o pump fica com um lado, o teste faz o papel do banco no outro.</summary>
-    private static async Task<(NetworkStream Connection, Socket Database)> TcpPairAsync()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var database = new Socket(SocketType.Stream, ProtocolType.Tcp);
-        await database.ConnectAsync(listener.LocalEndpoint);
-        var connection = new NetworkStream(await listener.AcceptSocketAsync(), ownsSocket: true);
-        listener.Stop();
-        return (connection, database);
-    }
-
     private static async Task<string> Read(Socket socket)
     {
         var buffer = new byte[64];
@@ -34,13 +21,20 @@ public class StreamPumpTests
         return (result.MessageType, Encoding.UTF8.GetString(buffer, 0, result.Count));
     }
 
+    /// <summary>O pump liga o WebSocket a uma conexão TCP; o teste faz o papel do banco do outro lado.</summary>
+    private static async Task<(Loopback Ws, Socket Database, Task Pump)> StartAsync()
+    {
+        var ws = await OpenAsync();
+        var (connection, database) = await TcpPairAsync();
+        return (ws, database, StreamPump.RunAsync(new NetworkStream(connection, true), ws.Server, CancellationToken.None));
+    }
+
     [Fact]
     public async Task CopiesBothWaysAndClosesTheSocketWhenTheConnectionEnds()
     {
-        await using var ws = await OpenAsync();
-        var (connection, database) = await TcpPairAsync();
-        using var _ = database;
-        var pump = StreamPump.RunAsync(connection, ws.Server, CancellationToken.None);
+        var (ws, database, pump) = await StartAsync();
+        using var _ = ws;
+        using var __ = database;
 
         await database.SendAsync(Encoding.UTF8.GetBytes("linhas"), SocketFlags.None);
         Assert.Equal((WebSocketMessageType.Binary, "linhas"), await Read(ws.Client));
@@ -55,10 +49,9 @@ public class StreamPumpTests
     [Fact]
     public async Task PeerCloseReleasesTheConnectionAndAnswersClose()
     {
-        await using var ws = await OpenAsync();
-        var (connection, database) = await TcpPairAsync();
-        using var _ = database;
-        var pump = StreamPump.RunAsync(connection, ws.Server, CancellationToken.None);
+        var (ws, database, pump) = await StartAsync();
+        using var _ = ws;
+        using var __ = database;
 
         await ws.Client.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, Timeout());
         await pump.WaitAsync(Timeout());

@@ -70,7 +70,7 @@ public sealed class InstalacaoService : IDisposable
         _state = _store.Load();
         _usage = new UsageAccumulator(_state.UsoPendente);
         _eventos = new EventoBuffer(_state.EventosPendentes);
-        _outbox = new SinalOutbox(_usage, _eventos);
+        _outbox = new SinalOutbox(_usage, _eventos, _state.Lote);
         _desde = _time.GetLocalNow().DateTime;
     }
 
