@@ -43,4 +43,5 @@ export CALNOTOR_TEST_PG_SERVER=127.0.0.1 CALNOTOR_TEST_PG_PORT=$PG_PORT
 export CALNOTOR_TEST_MYSQL_SERVER=127.0.0.1 CALNOTOR_TEST_MYSQL_PORT=$MY_PORT
 
 dotnet build CalnoTor.slnx -nologo -v q
-dotnet test CalnoTor.slnx --no-build -nologo
+dotnet test CalnoTor.slnx --no-build -nologo | tee "$WORK/test.log"
+sed -nE 's/.*Failed: +([0-9]+), Passed: +([0-9]+).*/\2 passed, \1 failed/p' "$WORK/test.log"
