@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Text.Json;
 using System.Windows.Threading;
 using CalnoTor.App.Chamado;
+using CalnoTor.App.Instalacao;
 using CalnoTor.App.Shell;
 using CalnoTor.Core.Captura;
 using CalnoTor.Core.Debug;
@@ -55,7 +56,7 @@ public partial class MainWindow
         }
 
         var monitors = MonitorInfo.GetAll().OrderByDescending(m => m.IsPrimary).ToList();
-        var (totalMb, freeMb) = ReadMemory();
+        var (totalMb, freeMb) = InstalacaoService.LerMemoria();
         var allowed = CapturaPolicy.AllowedMonitors(totalMb, freeMb, monitors.Count);
         if (allowed == 0)
         {

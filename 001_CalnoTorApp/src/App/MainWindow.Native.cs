@@ -97,35 +97,12 @@ public partial class MainWindow
         return IntPtr.Zero;
     }
 
-    /// <summary>RAM total e livre em MB, para a <see cref="CalnoTor.Core.Captura.CapturaPolicy"/>; (0, 0) quando ilegível.</summary>
-    private static (int TotalMb, int FreeMb) ReadMemory()
-    {
-        var status = new MemoryStatusEx { Length = (uint)Marshal.SizeOf<MemoryStatusEx>() };
-        return GlobalMemoryStatusEx(ref status)
-            ? ((int)(status.TotalPhys / (1024 * 1024)), (int)(status.AvailPhys / (1024 * 1024)))
-            : (0, 0);
-    }
-
     /// <summary>A área de trabalho e a barra de tarefas não contam como janela por cima do painel.</summary>
     private static bool IsShellWindow(IntPtr hwnd)
     {
         var name = new StringBuilder(64);
         GetClassName(hwnd, name, name.Capacity);
         return name.ToString() is "Progman" or "WorkerW" or "Shell_TrayWnd" or "Shell_SecondaryTrayWnd";
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct MemoryStatusEx
-    {
-        public uint Length;
-        public uint MemoryLoad;
-        public ulong TotalPhys;
-        public ulong AvailPhys;
-        public ulong TotalPageFile;
-        public ulong AvailPageFile;
-        public ulong TotalVirtual;
-        public ulong AvailVirtual;
-        public ulong AvailExtendedVirtual;
     }
 
     [DllImport("user32.dll", SetLastError = true)]
@@ -147,8 +124,4 @@ public partial class MainWindow
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     private static extern int GetClassName(IntPtr hWnd, StringBuilder className, int maxCount);
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool GlobalMemoryStatusEx(ref MemoryStatusEx buffer);
 }

@@ -51,6 +51,7 @@ public partial class MainWindow : Window
     private OverlapMitigationMode _mode;
     private AdminWindow? _adminWindow;
     private DebugConsoleWindow? _debugConsole;
+    private IReadOnlyList<int> _webViewPids = [];
     private bool _closing;
     private bool _closed;
 
@@ -78,7 +79,8 @@ public partial class MainWindow : Window
 
         _instalacao = new InstalacaoService(_widgetVersion, ApiBaseUrl, () => _config, _updateService.ForceUpdateAsync)
         {
-            WebViewProcessIds = _webViewHost.ProcessIds,
+            // Lida pelo timer da instalação fora da thread da UI, onde o WebView2 não pode ser tocado.
+            WebViewProcessIds = () => _webViewPids,
         };
         _instalacao.Registrada += async _ => await ExposeWidgetInfoAsync();
         _webViewHost.SourceChanged += url => _instalacao.Pagina = url;
@@ -129,6 +131,8 @@ public partial class MainWindow : Window
         try
         {
             await _webViewHost.InitializeAsync(detectSseActivity: true);
+            _webViewPids = _webViewHost.ProcessIds();
+            WebView.CoreWebView2.Environment.ProcessInfosChanged += (_, _) => _webViewPids = _webViewHost.ProcessIds();
             ApplyTheme(_config.Theme);
             await ApplyCaptureModeAsync();
             await ExposeWidgetInfoAsync();
@@ -201,7 +205,13 @@ public partial class MainWindow : Window
 
         if (_mode == OverlapMitigationMode.AutoHideOnOverlap)
         {
-            _appBar.Unregister();
+            if (_appBar.IsRegistered)
+            {
+                // A área útil lida acima ainda desconta a faixa que o painel reservava: relê depois de liberar.
+                _appBar.Unregister();
+                _monitor = monitor = MonitorInfo.GetAll().FirstOrDefault(m => m.Id == monitor.Id) ?? monitor;
+            }
+
             _appBar.PositionFloating(monitor.WorkArea, width, _config.Side);
         }
         else

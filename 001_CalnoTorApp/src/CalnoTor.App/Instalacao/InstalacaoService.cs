@@ -358,8 +358,8 @@ public sealed class InstalacaoService : IDisposable
         }
     }
 
-    /// <summary>RAM total e livre em MB; fora do Windows, a livre fica 0 (desconhecida).</summary>
-    private static (int TotalMb, int LivreMb) LerMemoria()
+    /// <summary>RAM total e livre em MB (também para a captura do painel); fora do Windows, a livre fica 0 (desconhecida).</summary>
+    internal static (int TotalMb, int LivreMb) LerMemoria()
     {
         if (!OperatingSystem.IsWindows())
         {

@@ -571,7 +571,7 @@ public partial class AdminWindow : Window
     /// Produto falso pra testar a query quando o usuário ainda não
     /// clicou nada no site.
     /// </summary>
-    private static ClickEventMessage SampleEvent() => new()
+    internal static ClickEventMessage SampleEvent() => new()
     {
         Type = "add_to_cart",
         Payload = JsonSerializer.SerializeToElement(new

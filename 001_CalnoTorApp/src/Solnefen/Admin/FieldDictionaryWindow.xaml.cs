@@ -18,7 +18,7 @@ public partial class FieldDictionaryWindow : Window
             ? "Nenhum clique capturado ainda: os valores abaixo são de exemplo. Use cada campo no template como está na coluna Campo."
             : $"Valores do último clique ({message.Type}). Use cada campo no template como está na coluna Campo.";
 
-        var source = message ?? Sample();
+        var source = message ?? AdminWindow.SampleEvent(); // o mesmo produto de teste da query
         var rows = new List<FieldRow> { new("{{eventType}}", source.Type), new("{{eventId}}", source.EventId) };
         AddPayloadFields(rows, source.Payload, null);
         FieldsGrid.ItemsSource = rows;
@@ -44,19 +44,6 @@ public partial class FieldDictionaryWindow : Window
             }
         }
     }
-
-    /// <summary>O mesmo produto de teste da query, enquanto nada foi clicado no site.</summary>
-    private static ClickEventMessage Sample() => new()
-    {
-        Type = "add_to_cart",
-        Payload = JsonSerializer.SerializeToElement(new
-        {
-            productCode = "7890000000000",
-            productCodeInterno = "TESTE-SYVOLIA",
-            quantity = 1,
-            productDescription = "Produto de teste do Solnefen",
-        }),
-    };
 
     public sealed record FieldRow(string Token, string Value);
 }
