@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Compila tudo e roda todos os testes. Sobe antes um PostgreSQL e um MariaDB locais (só em 127.0.0.1,
-# em pastas temporárias) para os testes da integração por banco; instala o MariaDB quando falta.
+# em pastas temporárias) para os testes da integração por banco; instala o PostgreSQL e o MariaDB quando faltam.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 
@@ -9,10 +9,13 @@ MY_PORT=${CALNOTOR_TEST_MYSQL_PORT:-53306}
 WORK=$(mktemp -d /tmp/calnotor-db.XXXXXX)
 chmod 755 "$WORK"
 
-if ! command -v mariadbd >/dev/null 2>&1 && [ ! -x /usr/sbin/mariadbd ]; then
-    apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mariadb-server >/dev/null
+MISSING=""
+command -v mariadbd >/dev/null 2>&1 || [ -x /usr/sbin/mariadbd ] || MISSING="mariadb-server"
+ls /usr/lib/postgresql/*/bin/initdb >/dev/null 2>&1 || MISSING="$MISSING postgresql"
+if [ -n "$MISSING" ]; then
+    apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $MISSING >/dev/null
 fi
-PG_BIN=$(ls -d /usr/lib/postgresql/*/bin | sort -V | tail -n 1)
+PG_BIN=$(dirname "$(ls /usr/lib/postgresql/*/bin/initdb | sort -V | tail -n 1)")
 as_pg() { if [ "$(id -u)" = 0 ]; then runuser -u postgres -- "$@"; else "$@"; fi; }
 
 cleanup() {

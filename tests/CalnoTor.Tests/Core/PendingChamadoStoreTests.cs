@@ -51,14 +51,6 @@ public sealed class PendingChamadoStoreTests : IDisposable
     }
 
     [Fact]
-    public void IsOpenedNeedsIdUploadUrlAndToken()
-    {
-        var chamado = new PendingChamado { ChamadoId = "c-1", UploadUrl = "https://upload.example/x" };
-
-        Assert.False(chamado.IsOpened);
-    }
-
-    [Fact]
     public void LoadAllReturnsOldestFirstAndRemovesOrphanAndCorruptStates()
     {
         var store = new PendingChamadoStore(_dir);

@@ -7,6 +7,8 @@ using Xunit;
 
 namespace CalnoTor.Tests.Core;
 
+// Os feeds leem CALNOTOR_UPDATE_URL, que os testes do UpdateService trocam: não rodam ao mesmo tempo.
+[Collection(UpdateFeeds.BaseUrlVariable)]
 public sealed class UpdateFeedTests
 {
     private static readonly ECDsa Key = ECDsa.Create(ECCurve.NamedCurves.nistP256);

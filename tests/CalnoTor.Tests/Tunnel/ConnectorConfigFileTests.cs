@@ -1,4 +1,3 @@
-using System.Text.Json.Nodes;
 using CalnoTor.Tunnel.Connector;
 
 namespace CalnoTor.Tests.Tunnel;
@@ -17,7 +16,7 @@ public class ConnectorConfigFileTests
 
         Assert.Equal(("wss://relay.example", "segredo"), (parsed.RelayUrl, parsed.Token));
         Assert.Equal(options.Targets, parsed.Targets);
-        Assert.Equal("C:\\status.json", (string?)JsonNode.Parse(json)!["Service"]!["StatusPath"]);
+        Assert.Equal("C:\\status.json", CalnoTor.Connector.Program.ReadStatusPath(json));
     }
 
     private static string Refused(string json) =>

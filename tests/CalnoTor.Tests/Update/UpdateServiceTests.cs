@@ -11,6 +11,7 @@ using Syvolia.Stub;
 namespace CalnoTor.Tests.Update;
 
 /// <summary>UpdateService contra os feeds do stand-in em https://127.0.0.1 (pacotes só por https).</summary>
+[Collection(UpdateFeeds.BaseUrlVariable)]
 public sealed class UpdateServiceTests : IAsyncLifetime
 {
     private const string CertPassword = "teste";

@@ -6,7 +6,7 @@ namespace CalnoTor.Core.Integration;
 public static class ErpProtocolSlug
 {
     /// <summary>Nome sem acentos, só letras e números, minúsculo; começa com letra (exigência de esquema de URI).</summary>
-    public static string FromName(string erpName)
+    private static string FromName(string erpName)
     {
         var builder = new StringBuilder();
         foreach (var c in erpName.Normalize(NormalizationForm.FormD))
