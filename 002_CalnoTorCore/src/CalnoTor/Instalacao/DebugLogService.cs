@@ -52,7 +52,11 @@ public sealed class DebugLogService
 
         if (_fileLoggingEnabled && _logDirectory != null)
         {
-            TryWriteToFile(entry);
+            // Serialize appends: a concurrent append from another thread fails and loses its line.
+            lock (_lock)
+            {
+                TryWriteToFile(entry);
+            }
         }
     }
 
