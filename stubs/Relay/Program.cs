@@ -195,9 +195,13 @@ public sealed class RelayHub(string tenant, string token, IReadOnlyDictionary<st
         catch (Exception exc) when (exc is OperationCanceledException or WebSocketException or TunnelException)
         {
         }
-        if (_pending.TryRemove(stream, out _))
+        finally
         {
-            client.Dispose();
+            // Também quando o canal do Connector já foi descartado: o cliente não fica aberto à toa.
+            if (_pending.TryRemove(stream, out _))
+            {
+                client.Dispose();
+            }
         }
     }
 }

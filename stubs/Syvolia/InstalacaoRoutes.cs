@@ -124,7 +124,7 @@ public static class InstalacaoRoutes
     }
 
     private static Instalacao? Autorizada(ConcurrentDictionary<string, Instalacao> porId, string id, HttpRequest request) =>
-        porId.TryGetValue(id, out var instalacao) && request.Headers.Authorization.ToString() == "Bearer " + instalacao.Token
+        porId.TryGetValue(id, out var instalacao) && request.HasBearer(instalacao.Token)
             ? instalacao
             : null;
 }

@@ -207,7 +207,8 @@ public sealed class UpdateService : IDisposable
     /// <summary>A atualização pedida pelo Syvolia: verifica, baixa e instala na hora.</summary>
     public async Task<ForcedUpdateResult> ForceUpdateAsync(CancellationToken token)
     {
-        await CheckAsync(token);
+        // A verificação em andamento pode ser de outro chamador, sem este token: o prazo vale mesmo assim.
+        await CheckAsync(token).WaitAsync(token);
         if (State == UpdateState.UpToDate)
         {
             return new ForcedUpdateResult(ForcedUpdateOutcome.UpToDate, CurrentVersionLabel, StatusMessage);

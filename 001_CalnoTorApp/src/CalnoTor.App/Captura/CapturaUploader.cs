@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using CalnoTor.App.Chamado;
 using CalnoTor.Core.Captura;
@@ -27,7 +26,6 @@ public sealed class CapturaUploader : IDisposable
     private readonly PendingCapturaStore _store;
     private readonly Func<string> _apiBaseUrl;
     private readonly ChamadoClient _client;
-    private readonly HttpClient _http;
     private readonly SemaphoreSlim _round = new(1, 1);
     private readonly CancellationTokenSource _cts = new();
     private Timer? _timer;
@@ -37,11 +35,6 @@ public sealed class CapturaUploader : IDisposable
         _apiBaseUrl = apiBaseUrl;
         _store = store;
         _client = new ChamadoClient(widgetVersion);
-        _http = new HttpClient(new HttpClientHandler { DefaultProxyCredentials = CredentialCache.DefaultCredentials })
-        {
-            Timeout = TimeSpan.FromSeconds(30),
-        };
-        _http.DefaultRequestHeaders.UserAgent.ParseAdd($"CalnoTor/{widgetVersion}");
     }
 
     /// <summary>Apaga os vídeos sem captura e liga as rodadas: a primeira daqui a pouco, depois a cada dez minutos.</summary>
@@ -136,7 +129,7 @@ public sealed class CapturaUploader : IDisposable
 
     private async Task<string> RequestUploadUrlAsync(string apiBaseUrl, PendingCaptura captura, PendingCapturaMonitor monitor, CancellationToken token)
     {
-        using var response = await PostAsync(
+        using var response = await _client.PostApiAsync(
             $"{apiBaseUrl}/api/siprinho/capturas/{Uri.EscapeDataString(captura.CapturaId)}/monitores/{monitor.Indice}/upload",
             captura.Token, new { tamanhoBytes = monitor.SizeBytes, duracaoSeg = monitor.DurationSeconds }, token);
         EnsureSuccess(response);
@@ -148,7 +141,7 @@ public sealed class CapturaUploader : IDisposable
 
     private async Task ConfirmAsync(string apiBaseUrl, PendingCaptura captura, CancellationToken token)
     {
-        using var response = await PostAsync($"{apiBaseUrl}/api/siprinho/capturas/{Uri.EscapeDataString(captura.CapturaId)}/concluir",
+        using var response = await _client.PostApiAsync($"{apiBaseUrl}/api/siprinho/capturas/{Uri.EscapeDataString(captura.CapturaId)}/concluir",
             captura.Token, new { monitores = captura.Monitores.Select(m => m.Indice) }, token);
         if (response.StatusCode == HttpStatusCode.Conflict)
         {
@@ -157,20 +150,6 @@ public sealed class CapturaUploader : IDisposable
             _store.Save(captura);
         }
         EnsureSuccess(response);
-    }
-
-    private async Task<HttpResponseMessage> PostAsync(string url, string bearer, object body, CancellationToken token)
-    {
-        using var request = new HttpRequestMessage(HttpMethod.Post, url) { Content = JsonContent.Create(body) };
-        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bearer);
-        try
-        {
-            return await _http.SendAsync(request, token);
-        }
-        catch (Exception e) when (e is HttpRequestException || (e is OperationCanceledException && !token.IsCancellationRequested))
-        {
-            throw new ChamadoException(ChamadoFailure.RetryLater, "Sem conexão com a central: " + e.Message, e);
-        }
     }
 
     private static void EnsureSuccess(HttpResponseMessage response)
@@ -190,7 +169,6 @@ public sealed class CapturaUploader : IDisposable
         _cts.Cancel();
         _timer?.Dispose();
         _client.Dispose();
-        _http.Dispose();
     }
 
     private sealed record UploadSessionResponse(string? UploadUrl);

@@ -1,4 +1,7 @@
 using System.IO;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
 using CalnoTor.Core.Chamado;
 
 namespace CalnoTor.App.Chamado;
@@ -37,4 +40,12 @@ public sealed partial class ChamadoClient
             progress(offset);
         }
     }
+
+    /// <summary>POST de um corpo JSON com o token Bearer numa rota da API, com o mesmo prazo e as mesmas falhas de rede das outras rotas.</summary>
+    internal Task<HttpResponseMessage> PostApiAsync(string url, string bearer, object body, CancellationToken token) =>
+        SendApiAsync(() => new HttpRequestMessage(HttpMethod.Post, url)
+        {
+            Content = JsonContent.Create(body, options: JsonOptions),
+            Headers = { Authorization = new AuthenticationHeaderValue("Bearer", bearer) },
+        }, token);
 }
