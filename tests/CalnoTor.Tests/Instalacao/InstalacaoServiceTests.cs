@@ -100,7 +100,7 @@ public sealed class InstalacaoServiceTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Sinal_que_falha_guarda_o_lote_e_o_reenvia_com_o_mesmo_envioId_depois_de_reiniciar()
+    public async Task Sinal_que_falha_guarda_o_lote_e_o_uso_do_fechamento_e_os_reenvia_depois_de_reiniciar()
     {
         var api = _url;
         string id;
@@ -113,6 +113,10 @@ public sealed class InstalacaoServiceTests : IAsyncLifetime
             servico.SetUso(aberto: false, visivel: false, canal: false);
             api = PortaFechada();
             await servico.EnviarSinalAsync();
+            // Com o lote ainda em espera, o fechamento falha também: o uso e o evento novos ficam no estado salvo.
+            servico.SetUso(aberto: true, visivel: true, canal: false);
+            _relogio.Agora += TimeSpan.FromMinutes(2);
+            await servico.EncerrarAsync();
         }
 
         var lote = Carregar().Lote!;
@@ -127,8 +131,8 @@ public sealed class InstalacaoServiceTests : IAsyncLifetime
 
         var stub = await Stub(id);
         Assert.Single(stub.GetProperty("envios").EnumerateArray(), e => e.GetString() == lote.EnvioId);
-        Assert.Equal(2, stub.GetProperty("eventos").GetArrayLength());
-        Assert.Equal(180, Assert.Single(stub.GetProperty("uso").EnumerateArray()).GetProperty("segAberto").GetInt32());
+        Assert.Equal(["aberto", "fechado", "aberto", "fechado"], stub.GetProperty("eventos").EnumerateArray().Select(e => e.GetProperty("tipo").GetString()));
+        Assert.Equal([180, 120], stub.GetProperty("uso").EnumerateArray().Select(u => u.GetProperty("segAberto").GetInt32()));
         Assert.Null(Carregar().Lote);
     }
 

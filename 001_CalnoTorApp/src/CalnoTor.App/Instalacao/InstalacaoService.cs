@@ -211,6 +211,7 @@ public sealed class InstalacaoService : IDisposable
         catch (Exception e)
         {
             Log($"Falha ao falar com o Syvolia; tenta de novo no próximo sinal: {e.Message}");
+            Salvar();
         }
         finally
         {
