@@ -199,8 +199,19 @@ public sealed class UpdateService : IDisposable
             return false;
         }
 
+        // Fechar a janela principal (ShutdownMode OnMainWindowClose) deixa o painel fechar a captura e mandar o último sinal.
         var app = Application.Current;
-        app?.Dispatcher.InvokeAsync(() => app.Shutdown());
+        app?.Dispatcher.InvokeAsync(() =>
+        {
+            if (app.MainWindow is { } main)
+            {
+                main.Close();
+            }
+            else
+            {
+                app.Shutdown();
+            }
+        });
         return true;
     }
 
