@@ -32,11 +32,13 @@ public partial class MainWindow
     private void InitMessages()
     {
         _resultTimer.Tick += (_, _) => HideResult();
-        _channelTimer.Tick += (_, _) =>
+        _channelTimer.Tick += async (_, _) =>
         {
             _channelTimer.Stop();
             _canalAtivo = false;
             ReportUsage();
+            // O termo de gravação promete: a gravação termina quando o canal é fechado.
+            await StopCapturaAsync("o canal fechou");
         };
     }
 
