@@ -49,6 +49,7 @@ public sealed class ConnectorRunnerTests : IAsyncDisposable
             Targets = { ["pg"] = database },
             MaxConcurrentStreams = maxStreams,
             InitialReconnectDelay = TimeSpan.FromMilliseconds(50),
+            HeartbeatInterval = TimeSpan.FromMilliseconds(100),
         };
         _connector = ConnectorRunner.RunAsync(options, _statusPath, _stop.Token);
     }
@@ -144,6 +145,7 @@ public sealed class ConnectorRunnerTests : IAsyncDisposable
 
         var connected = await StatusAsync(report => report.State == ConnectorState.Connected);
         Assert.Equal("loja-teste", connected.Tenant);
+        await StatusAsync(report => report.State == ConnectorState.Connected && report.UpdatedAt > connected.UpdatedAt);
 
         await StopRelayAsync(relay);
         var reconnecting = await StatusAsync(report => report.State == ConnectorState.Reconnecting);
