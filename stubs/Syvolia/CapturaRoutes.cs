@@ -1,3 +1,4 @@
+// Stand-in das rotas de captura de suporte do Syvolia (o servidor real não está disponível aqui), em memória.
 using System.Collections.Concurrent;
 using System.Text.Json;
 

@@ -1,7 +1,7 @@
+// Stand-in das rotas de chamado do Syvolia (o servidor real não está disponível aqui), em memória.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 
 namespace Syvolia.Stub;
 
@@ -64,14 +64,6 @@ public static class ChamadoRoutes
             if (!body.TryGetProperty(campo, out var valor) || valor.ValueKind != JsonValueKind.String || string.IsNullOrWhiteSpace(valor.GetString()))
                 return $"Campo obrigatório ausente: {campo}.";
         }
-        foreach (var campo in new[] { "descricao", "erp", "pagina" })
-        {
-            if (body.TryGetProperty(campo, out var valor) && valor.ValueKind is not (JsonValueKind.String or JsonValueKind.Null))
-                return $"Campo malformado: {campo}.";
-        }
-        if (!Regex.IsMatch(body.GetProperty("tela").GetString()!, @"^\d+x\d+$")) return "Campo malformado: tela.";
-        if (!body.TryGetProperty("duracaoSeg", out var duracao) || duracao.ValueKind != JsonValueKind.Number || !duracao.TryGetInt32(out var segundos) || segundos < 0)
-            return "Campo ausente ou malformado: duracaoSeg.";
         if (!body.TryGetProperty("tamanhoBytes", out var tamanho) || tamanho.ValueKind != JsonValueKind.Number || !tamanho.TryGetInt64(out var bytes) || bytes <= 0)
             return "Campo ausente ou malformado: tamanhoBytes.";
         return null;

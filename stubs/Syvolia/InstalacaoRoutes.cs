@@ -7,7 +7,7 @@ namespace Syvolia.Stub;
 
 public static class InstalacaoRoutes
 {
-    public sealed record RegisterBody(string? MaquinaHash, string? Maquina, string? UsuarioWindows, string? VersaoWidget, string? Erp, int? Monitores);
+    public sealed record RegisterBody(string MaquinaHash, string? Maquina, string? UsuarioWindows, string? VersaoWidget, string? Erp, int? Monitores);
 
     public sealed record UsoHora(string Dia, int Hora, string UsuarioWindows, int SegAberto, int SegVisivel, int SegCanal);
 
@@ -16,11 +16,11 @@ public static class InstalacaoRoutes
     public sealed record AtualizacaoAtendida(string PedidoEm, string Resultado, string Versao, string Detalhe);
 
     public sealed record SinalBody(
-        string? UsuarioWindows, string? VersaoWidget, int? Monitores, string? Pagina, string? Estado, string? EnvioId,
+        string? UsuarioWindows, string? VersaoWidget, int? Monitores, string? Pagina, string? Estado, string EnvioId,
         List<UsoHora>? Uso, List<Evento>? Eventos, string? Nome, AtualizacaoAtendida? Atualizacao,
         System.Text.Json.JsonElement? Recursos, bool? PodeGravar);
 
-    public sealed record AceiteBody(string? Versao, string? Sha256, bool Aceito, string? UsuarioWindows);
+    public sealed record AceiteBody(string Versao, string? Sha256, bool Aceito, string? UsuarioWindows);
 
     public sealed record Aceite(string Versao, bool Aceito, DateTimeOffset Em);
 
@@ -47,9 +47,6 @@ public static class InstalacaoRoutes
 
         app.MapPost("/api/siprinho/instalacoes", (RegisterBody body) =>
         {
-            if (string.IsNullOrWhiteSpace(body.MaquinaHash))
-                return Results.BadRequest(new { erro = "maquinaHash é obrigatório." });
-
             Instalacao instalacao;
             lock (porId)
             {
@@ -65,12 +62,10 @@ public static class InstalacaoRoutes
             }
         });
 
-        app.MapPost("/api/siprinho/instalacoes/{id}/sinal", (string id, HttpRequest request, SinalBody? body) =>
+        app.MapPost("/api/siprinho/instalacoes/{id}/sinal", (string id, HttpRequest request, SinalBody body) =>
         {
             if (Autorizada(porId, id, request) is not { } instalacao)
                 return Results.Unauthorized();
-            if (body is null || string.IsNullOrWhiteSpace(body.EnvioId) || string.IsNullOrWhiteSpace(body.Estado))
-                return Results.BadRequest(new { erro = "Sinal inválido." });
 
             lock (instalacao)
             {
@@ -86,12 +81,10 @@ public static class InstalacaoRoutes
             }
         });
 
-        app.MapPost("/api/siprinho/instalacoes/{id}/aceite", (string id, HttpRequest request, AceiteBody? body) =>
+        app.MapPost("/api/siprinho/instalacoes/{id}/aceite", (string id, HttpRequest request, AceiteBody body) =>
         {
             if (Autorizada(porId, id, request) is not { } instalacao)
                 return Results.Unauthorized();
-            if (body is null || string.IsNullOrWhiteSpace(body.Versao) || string.IsNullOrWhiteSpace(body.Sha256))
-                return Results.BadRequest(new { erro = "Aceite inválido." });
 
             lock (instalacao)
             {

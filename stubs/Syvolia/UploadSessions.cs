@@ -1,3 +1,4 @@
+// Stand-in das sessões de upload retomável do Syvolia (chamado e captura), em memória: o servidor real não está disponível aqui.
 using System.Collections.Concurrent;
 
 namespace Syvolia.Stub;
