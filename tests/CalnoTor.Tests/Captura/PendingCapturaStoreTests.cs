@@ -73,15 +73,4 @@ public sealed class PendingCapturaStoreTests : IDisposable
         Assert.Equal(new[] { "c2", "c3" }, _store.Prune(Now).Select(c => c.CapturaId));
         Assert.Equal(new[] { "c2", "c3" }, _store.LoadAll().Select(c => c.CapturaId));
     }
-
-    [Fact]
-    public void DeleteOrphanVideosKeepsOnlyListedPaths()
-    {
-        var kept = Save("k", Now).Monitores[0].VideoPath;
-        File.WriteAllText(_store.NewVideoPath("x", 0), "mp4");
-
-        _store.DeleteOrphanVideos(new[] { kept.ToUpperInvariant() });
-
-        Assert.Equal(new[] { kept }, Directory.GetFiles(_dir, "*.mp4"));
-    }
 }

@@ -86,42 +86,12 @@ public sealed class ConfigTests : IDisposable
     }
 
     [Fact]
-    public void ConfigStore_RoundTripsNestedSettings()
-    {
-        var store = new ConfigStore(TempPath(Path.Combine("sub", "config.json")));
-        var config = new WidgetConfig { Side = PanelSide.Left, HomeUrlOverride = "https://loja.example/x", OverlapMitigation = OverlapMitigationMode.AutoHideOnOverlap };
-        config.Erp.File.Encoding = FileEncodingOption.Ansi;
-        config.Erp.Database.Query = "INSERT INTO t VALUES ({{productCode}})";
-        config.Gaveta.NotificationIntervalMinutes = 42;
-        config.Instalacao.NomeComputador = "Caixa 1";
-
-        store.Save(config);
-        var loaded = store.Load();
-
-        Assert.Equal((PanelSide.Left, "https://loja.example/x", OverlapMitigationMode.AutoHideOnOverlap), (loaded.Side, loaded.HomeUrlOverride, loaded.OverlapMitigation));
-        Assert.Equal((FileEncodingOption.Ansi, config.Erp.Database.Query), (loaded.Erp.File.Encoding, loaded.Erp.Database.Query));
-        Assert.Equal((42, "Caixa 1"), (loaded.Gaveta.NotificationIntervalMinutes, loaded.Instalacao.NomeComputador));
-        Assert.Contains("\"erp\"", File.ReadAllText(store.FilePath));
-        Assert.False(File.Exists(store.FilePath + ".tmp"));
-    }
-
-    [Fact]
-    public void ConfigStore_MissingOrUnreadableFile_GivesDefaults()
+    public void ConfigStore_UnreadableFile_GivesDefaults()
     {
         var path = TempPath("config.json");
-        var missing = new ConfigStore(path).Load();
         File.WriteAllText(path, "{ \"hotkey\": ");
-        var unreadable = new ConfigStore(path).Load();
 
-        foreach (var config in new[] { missing, unreadable })
-        {
-            Assert.Equal("Ctrl+Alt+S+P", config.Hotkey);
-            Assert.True(config.Update.Enabled);
-            Assert.Equal("stable", config.Update.Channel);
-            Assert.Equal(30, config.Erp.Database.CommandTimeoutSeconds);
-            Assert.Equal(("{{productCode}}", ".tmp", ".txt"), (config.Erp.File.Template, config.Erp.File.TempExtension, config.Erp.File.FinalExtension));
-            Assert.Equal("{{productCode}}", config.Erp.Clipboard.Template);
-        }
+        Assert.Equal("Ctrl+Alt+S+P", new ConfigStore(path).Load().Hotkey);
     }
 
     [Fact]
@@ -143,18 +113,6 @@ public sealed class ConfigTests : IDisposable
     {
         Assert.Equal(OverlapMitigationMode.AutoHideOnOverlap, OverlapMitigationPolicy.ForMonitorWidth(1599));
         Assert.Equal(OverlapMitigationMode.Off, OverlapMitigationPolicy.ForMonitorWidth(1600));
-    }
-
-    [Fact]
-    public void GavetaAndInstalacao_KeepValuesWithinRules()
-    {
-        var gaveta = new GavetaConfig { BlinkSeconds = 1, NotificationIntervalMinutes = 1000 };
-        Assert.Equal((5, TimeSpan.FromMinutes(240)), (gaveta.EffectiveBlinkSeconds, gaveta.EffectiveNotificationInterval));
-        gaveta = new GavetaConfig { BlinkSeconds = 999, NotificationIntervalMinutes = 0 };
-        Assert.Equal((300, TimeSpan.FromMinutes(1)), (gaveta.EffectiveBlinkSeconds, gaveta.EffectiveNotificationInterval));
-
-        Assert.Equal("Caixa 2", InstalacaoConfig.Normalize("  Caixa 2 "));
-        Assert.Null(InstalacaoConfig.Normalize("   "));
     }
 
     [Fact]

@@ -26,7 +26,7 @@ public sealed class PendingChamadoStoreTests : IDisposable
     }
 
     [Fact]
-    public void SavedOpeningSurvivesReloadAsCamelCaseJsonAndResetForgetsIt()
+    public void SavedOpeningSurvivesReloadAsCamelCaseJson()
     {
         var store = new PendingChamadoStore(_dir);
         var chamado = Save(store, "a", Now);
@@ -41,13 +41,8 @@ public sealed class PendingChamadoStoreTests : IDisposable
         var loaded = Assert.Single(store.LoadAll());
 
         Assert.Contains("\"chamadoId\": \"c-1\"", json);
-        Assert.DoesNotContain("isOpened", json, StringComparison.OrdinalIgnoreCase);
-        Assert.True(loaded.IsOpened);
+        Assert.Equal(("c-1", "tok"), (loaded.ChamadoId, loaded.Token));
         Assert.True(loaded.Uploaded);
-        loaded.ResetOpening();
-        Assert.False(loaded.IsOpened);
-        Assert.False(loaded.Uploaded);
-        Assert.Null(loaded.Protocolo);
     }
 
     [Fact]

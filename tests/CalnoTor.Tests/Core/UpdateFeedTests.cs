@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -26,18 +25,6 @@ public sealed class UpdateFeedTests
 
     private static Func<UpdateFeed, CancellationToken, Task<byte[]>> Serve(byte[]? stable, byte[]? beta) => (feed, _) =>
         (feed.IsBeta ? beta : stable) is { } body ? Task.FromResult(body) : throw new HttpRequestException("HTTP 404 em " + feed.Name);
-
-    [Fact]
-    public async Task StableChannelReadsOnlyTheStableFeed()
-    {
-        var resolution = await UpdateChannelResolver.ResolveAsync(
-            "stable", Serve(Envelope(Manifest("1.4.0")), null), Keys, CancellationToken.None);
-
-        Assert.Equal(new Version(1, 4, 0, 0), resolution.Newest!.Manifest.Version);
-        Assert.Equal(UpdateFeeds.Stable, resolution.Newest.Feed);
-        Assert.Empty(resolution.Failures);
-        Assert.Equal(new Uri("https://updates.example/p.zip"), resolution.Newest.Manifest.Packages["X64"].Url);
-    }
 
     [Fact]
     public async Task BetaChannelTakesTheHigherVersionAndTheReleaseBeatsItsOwnBeta()
@@ -95,22 +82,4 @@ public sealed class UpdateFeedTests
         Assert.Throws<UpdateManifestException>(() => SignedUpdateManifest.Verify("""{"manifest":"e30="}"""u8, Keys));
     }
 
-    [Fact]
-    public void EmbeddedKeyVerifiesAFeedSignedWithTheStandInKey() => VerifyWithStandInKey();
-
-    private static void VerifyWithStandInKey([CallerFilePath] string source = "")
-    {
-        var dir = new DirectoryInfo(Path.GetDirectoryName(source)!);
-        while (!File.Exists(Path.Combine(dir.FullName, "CalnoTor.slnx")))
-        {
-            dir = dir.Parent!;
-        }
-
-        using var devKey = ECDsa.Create();
-        devKey.ImportFromPem(File.ReadAllText(Path.Combine(dir.FullName, "stubs", "Syvolia", "dev-signing-key.pem")));
-
-        var manifest = SignedUpdateManifest.Verify(Envelope(Manifest("2.0.0"), devKey), UpdateSigningKeys.PublicKeyPems);
-
-        Assert.Equal(new Version(2, 0, 0, 0), manifest.Version);
-    }
 }

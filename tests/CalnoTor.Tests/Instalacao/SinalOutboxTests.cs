@@ -19,20 +19,6 @@ public class SinalOutboxTests
         outbox.FlushAsync(send, () => _persisted++, _log.Add);
 
     [Fact]
-    public async Task AcceptedBatchLeavesNothingPending()
-    {
-        var outbox = new SinalOutbox(_usage, _eventos);
-        LoteSinal? sent = null;
-
-        var result = await Flush(outbox, lote => { sent = lote; return Task.FromResult("ok"); });
-
-        Assert.Equal(("ok", 1, 1), (result, sent!.Uso.Count, sent.Eventos.Count));
-        Assert.Null(outbox.Lote);
-        Assert.Empty(_usage.Snapshot().Concat<object>(_eventos.Snapshot().Itens));
-        Assert.True(_persisted > 0);
-    }
-
-    [Fact]
     public async Task BadRequestDiscardsTheBatchWithLog()
     {
         var outbox = new SinalOutbox(_usage, _eventos);

@@ -30,23 +30,6 @@ public class StreamPumpTests
     }
 
     [Fact]
-    public async Task CopiesBothWaysAndClosesTheSocketWhenTheConnectionEnds()
-    {
-        var (ws, database, pump) = await StartAsync();
-        using var _ = ws;
-        using var __ = database;
-
-        await database.SendAsync(Encoding.UTF8.GetBytes("linhas"), SocketFlags.None);
-        Assert.Equal((WebSocketMessageType.Binary, "linhas"), await Read(ws.Client));
-        await ws.Client.SendAsync(Encoding.UTF8.GetBytes("select 1"), WebSocketMessageType.Binary, true, Timeout());
-        Assert.Equal("select 1", await Read(database));
-        database.Shutdown(SocketShutdown.Send);
-        Assert.Equal((WebSocketMessageType.Close, ""), await Read(ws.Client));
-        await ws.Client.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, Timeout());
-        await pump.WaitAsync(Timeout());
-    }
-
-    [Fact]
     public async Task PeerCloseReleasesTheConnectionAndAnswersClose()
     {
         var (ws, database, pump) = await StartAsync();

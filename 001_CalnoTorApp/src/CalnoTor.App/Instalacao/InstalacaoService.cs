@@ -371,7 +371,7 @@ public sealed class InstalacaoService : IDisposable
         return GlobalMemoryStatusEx(ref status) ? ((int)(status.TotalPhys / Mb), (int)(status.AvailPhys / Mb)) : (0, 0);
     }
 
-    /// <summary>Hash do MachineGuid do Windows (no Linux, do /etc/machine-id); sem ele, do nome da máquina.</summary>
+    /// <summary>Hash do MachineGuid do Windows; sem ele, do nome da máquina.</summary>
     private static string MaquinaHash()
     {
         string? guid = null;
@@ -382,10 +382,6 @@ public sealed class InstalacaoService : IDisposable
                 using var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
                 using var key = hklm.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
                 guid = key?.GetValue("MachineGuid") as string;
-            }
-            else
-            {
-                guid = File.ReadAllText("/etc/machine-id");
             }
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.Security.SecurityException)
