@@ -27,6 +27,7 @@ public sealed class DeeplinkAndClipboardTests
 
         Assert.Equal("meuerp://carrinho?evento=add_to_cart&produto=7891%20%26%202%2F3&preco=10.5&id=e%209", ErpEventUrlBuilder.TryBuildUrl(template, Click()));
         Assert.Equal("x://?a=&b={productCodeInterno}", ErpEventUrlBuilder.TryBuildUrl("x://?a={price}&b={productCodeInterno}", new ClickEventMessage { Type = "t", Payload = JsonSerializer.SerializeToElement(new { }) }));
+        Assert.Equal("x://?c=7891%20%26%202%2F3&q=2", ErpEventUrlBuilder.TryBuildUrl("x://?c={{productCode}}&q={{ quantity }}", Click()));
         Assert.Null(ErpEventUrlBuilder.TryBuildUrl(" ", Click()));
     }
 

@@ -1,4 +1,5 @@
 using System.Text.RegularExpressions;
+using CalnoTor.Core.Debug;
 using CalnoTor.Core.Integration;
 using CalnoTor.Core.Ipc;
 
@@ -11,7 +12,8 @@ public static class ErpEventUrlBuilder
 
     /// <summary>
     /// Troca <c>{eventType}</c>, <c>{productCode}</c>, <c>{price}</c> e <c>{eventId}</c> pelos valores do
-    /// evento, escapados para URL (campo ausente vira vazio). <c>null</c> quando não há template.
+    /// evento, escapados para URL (campo ausente vira vazio), como os campos <c>{{...}}</c> do dicionário de campos.
+    /// <c>null</c> quando não há template.
     /// </summary>
     public static string? TryBuildUrl(string? template, ClickEventMessage message)
     {
@@ -21,6 +23,7 @@ public static class ErpEventUrlBuilder
         }
 
         var resolver = new EventFieldResolver(message);
-        return PlaceholderPattern.Replace(template.Trim(), match => Uri.EscapeDataString(resolver.ResolveText(match.Groups[1].Value) ?? string.Empty));
+        var url = TemplateRenderer.Render(template.Trim(), message, Uri.EscapeDataString, LogCategory.DeeplinkSaida);
+        return PlaceholderPattern.Replace(url, match => Uri.EscapeDataString(resolver.ResolveText(match.Groups[1].Value) ?? string.Empty));
     }
 }
