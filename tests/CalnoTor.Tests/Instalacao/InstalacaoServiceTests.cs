@@ -80,9 +80,10 @@ public sealed class InstalacaoServiceTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Token_recusado_esquece_o_registro_e_o_lote_sai_depois_de_registrar_de_novo()
+    public async Task Token_recusado_esquece_o_registro_e_o_lote_e_o_aceite_saem_depois_de_registrar_de_novo()
     {
-        new InstalacaoStateStore(Arquivo()).Save(new InstalacaoState { InstalacaoId = "apagada", Token = "vencido" });
+        var aceite = new AceiteGravacao { Aceito = true, Versao = TermoGravacao.Versao, Em = _relogio.Agora };
+        new InstalacaoStateStore(Arquivo()).Save(new InstalacaoState { InstalacaoId = "apagada", Token = "vencido", Aceite = aceite });
         using var servico = Novo();
         servico.SetUso(aberto: true, visivel: true, canal: true);
         _relogio.Agora += TimeSpan.FromMinutes(5);
@@ -96,7 +97,25 @@ public sealed class InstalacaoServiceTests : IAsyncLifetime
         var stub = await Stub(servico.InstalacaoId!);
         Assert.Contains(lote.EnvioId, stub.GetProperty("envios").EnumerateArray().Select(e => e.GetString()));
         Assert.Equal(300, Assert.Single(stub.GetProperty("uso").EnumerateArray()).GetProperty("segCanal").GetInt32());
+        Assert.True(stub.GetProperty("aceite").GetProperty("aceito").GetBoolean());
         Assert.Null(Carregar().Lote);
+    }
+
+    [Fact]
+    public async Task Fechamento_com_outra_rodada_presa_grava_o_uso_e_os_eventos()
+    {
+        using var mudo = new TcpListener(IPAddress.Loopback, 0);
+        mudo.Start();
+        var servico = Novo(() => $"http://127.0.0.1:{((IPEndPoint)mudo.LocalEndpoint).Port}");
+        servico.SetUso(aberto: true, visivel: true, canal: false);
+        var presa = servico.EnviarSinalAsync();
+        _relogio.Agora += TimeSpan.FromMinutes(2);
+
+        await servico.EncerrarAsync();
+
+        Assert.Equal(["aberto", "fechado"], Carregar().EventosPendentes.Select(e => e.Tipo));
+        servico.Dispose();
+        await presa;
     }
 
     [Fact]

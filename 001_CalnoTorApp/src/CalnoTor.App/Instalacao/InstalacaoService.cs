@@ -193,6 +193,8 @@ public sealed class InstalacaoService : IDisposable
         }
         catch (OperationCanceledException)
         {
+            // Outra rodada ainda fala com o Syvolia (o fechamento não espera por ela): o uso e os eventos vão para o disco.
+            Salvar();
             return;
         }
 
@@ -206,6 +208,11 @@ public sealed class InstalacaoService : IDisposable
             Log($"{e.Message} O registro será refeito.");
             _state.InstalacaoId = null;
             _state.Token = null;
+            if (_state.Aceite is { } aceite)
+            {
+                // A instalação registrada de novo pode não ter o aceite: ele sai outra vez depois do registro.
+                aceite.Pendente = true;
+            }
             Salvar();
         }
         catch (Exception e)
