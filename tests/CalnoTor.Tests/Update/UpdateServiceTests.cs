@@ -91,6 +91,22 @@ public sealed class UpdateServiceTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task ChannelChangedWhileTheFeedIsReadEndsIdleOnTheNewChannel()
+    {
+        Package("9.0.0", 4000);
+        await StartFeedAsync();
+        UpdateService? service = null;
+        using (service = new UpdateService("stable", Data, new BeforeEachRequest(() => service!.SetChannel("beta"), Handler())))
+        {
+            await service.CheckAsync();
+
+            Assert.Equal(UpdateState.Idle, service.State);
+            Assert.Equal("Canal Beta selecionado.", service.StatusMessage);
+            Assert.Null(service.ReadyVersion);
+        }
+    }
+
+    [Fact]
     public async Task VersionBlockedByTrackerIsNotOfferedNorForced()
     {
         Package("9.0.0", 4000);
@@ -161,10 +177,12 @@ public sealed class UpdateServiceTests : IAsyncLifetime
         Environment.SetEnvironmentVariable(UpdateFeeds.BaseUrlVariable, app.Urls.First() + "/downloads/calnotor");
     }
 
-    private UpdateService Service(string channel) => new(channel, Data, new HttpClientHandler
+    private UpdateService Service(string channel) => new(channel, Data, Handler());
+
+    private static HttpClientHandler Handler() => new()
     {
         ServerCertificateCustomValidationCallback = (_, cert, _, _) => cert?.Thumbprint == Tls.Value.Cert.Thumbprint,
-    });
+    };
 
     private static (X509Certificate2, string) CreateCertificate()
     {
@@ -177,5 +195,15 @@ public sealed class UpdateServiceTests : IAsyncLifetime
         var pfx = Path.Combine(Path.GetTempPath(), $"calnotor-update-{Guid.NewGuid():N}.pfx");
         File.WriteAllBytes(pfx, cert.Export(X509ContentType.Pfx, CertPassword));
         return (cert, pfx);
+    }
+
+    /// <summary>Roda <c>before</c> antes de cada pedido HTTP do serviço (a troca de canal no meio da verificação).</summary>
+    private sealed class BeforeEachRequest(Action before, HttpMessageHandler inner) : DelegatingHandler(inner)
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
+        {
+            before();
+            return base.SendAsync(request, token);
+        }
     }
 }

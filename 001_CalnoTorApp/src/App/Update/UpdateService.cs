@@ -307,15 +307,21 @@ public sealed class UpdateService : IDisposable
             }
             await File.WriteAllBytesAsync(Path.Combine(_directory, PendingFileName), offer.Envelope, linked.Token);
 
+            bool stale;
             lock (_lock)
             {
                 // O canal mudou durante a verificação: a versão achada não vale para o novo.
-                if (channel != _channel)
+                stale = channel != _channel;
+                if (!stale)
                 {
-                    return;
+                    ReadyVersion = version;
+                    _readyPath = path;
                 }
-                ReadyVersion = version;
-                _readyPath = path;
+            }
+            if (stale)
+            {
+                SetStatus(UpdateState.Idle, $"Canal {UpdateChannels.DisplayName(_channel)} selecionado.");
+                return;
             }
             SetStatus(UpdateState.Ready, $"Versão {label} pronta para instalar.");
         }
