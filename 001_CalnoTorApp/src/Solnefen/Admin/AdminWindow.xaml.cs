@@ -1,4 +1,5 @@
 using System.IO;
+using System.Globalization;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Input;
@@ -768,7 +769,7 @@ public partial class AdminWindow : Window
         if (SizePercentRadio.IsChecked == true)
         {
             _percentValue = Math.Clamp(_percentValue, MinSizePercent, MaxSizePercent);
-            SizeValueBox.Text = _percentValue.ToString("0.##");
+            SizeValueBox.Text = _percentValue.ToString("0.##", CultureInfo.InvariantCulture);
         }
         else
         {
@@ -791,7 +792,7 @@ public partial class AdminWindow : Window
         _isUpdatingSizeUi = true;
         if (SizePercentRadio.IsChecked == true)
         {
-            SizeValueBox.Text = _percentValue.ToString("0.##");
+            SizeValueBox.Text = _percentValue.ToString("0.##", CultureInfo.InvariantCulture);
             SizeUnitLabel.Text = "%";
         }
         else
@@ -811,7 +812,7 @@ public partial class AdminWindow : Window
 
         if (SizePercentRadio.IsChecked == true)
         {
-            if (double.TryParse(SizeValueBox.Text, out var v))
+            if (double.TryParse(SizeValueBox.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out var v))
             {
                 _percentValue = v;
             }
