@@ -215,7 +215,8 @@ public sealed class WebViewHost
 
     /// <summary>
     /// Links de protocolos externos (WhatsApp e similares) são repassados ao Windows com
-    /// <see cref="Process.Start(ProcessStartInfo)"/> e <c>UseShellExecute = true</c>.
+    /// <see cref="Process.Start(ProcessStartInfo)"/> e <c>UseShellExecute = true</c>; os de outros
+    /// protocolos seguem para o WebView2, que pergunta ao usuário antes de abrir o aplicativo.
     /// </summary>
     private void InterceptExternalProtocols()
     {
@@ -244,6 +245,9 @@ public sealed class WebViewHost
         };
     }
 
+    /// <summary>Os protocolos que abrem direto, sem a pergunta do WebView2.</summary>
+    private static readonly HashSet<string> ExternalSchemes = ["whatsapp", "mailto", "tel"];
+
     private static bool TryLaunchIfExternal(string uriString)
     {
         if (!Uri.TryCreate(uriString, UriKind.Absolute, out var uri))
@@ -252,7 +256,7 @@ public sealed class WebViewHost
         }
 
         var scheme = uri.Scheme;
-        if (scheme is "http" or "https" or "file" or "about" or "data")
+        if (scheme is "http" or "https" or "file" or "about" or "data" || !ExternalSchemes.Contains(scheme))
         {
             return false;
         }
