@@ -17,5 +17,16 @@ public class AdminPasswordTests
     {
         Assert.True(AdminPassword.Matches("  ", AdminPassword.Default));
         Assert.False(AdminPassword.Matches(null, ""));
+
+        Environment.SetEnvironmentVariable(AdminPassword.DefaultVariable, "da-loja");
+        try
+        {
+            Assert.True(AdminPassword.Matches("  ", "da-loja"));
+            Assert.False(AdminPassword.Matches(null, AdminPassword.Default));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(AdminPassword.DefaultVariable, null);
+        }
     }
 }
