@@ -244,7 +244,7 @@ public partial class MainWindow : Window
                 || s.EndsWith("/Themes/Dark.xaml", StringComparison.OrdinalIgnoreCase)));
         if (current is not null && !current.Source.OriginalString.EndsWith("/" + fileName, StringComparison.OrdinalIgnoreCase))
         {
-            var source = new Uri(((IUriContext)current).BaseUri ?? new Uri("pack://application:,,,/src/App/App.xaml"), current.Source);
+            var source = new Uri(((IUriContext)current).BaseUri ?? new Uri("pack://application:,,,/App.xaml"), current.Source);
             dictionaries[dictionaries.IndexOf(current)] = new ResourceDictionary { Source = new Uri(source, fileName) };
         }
 
