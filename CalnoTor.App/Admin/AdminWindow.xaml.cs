@@ -15,6 +15,7 @@ using CalnoTor.App.Update;
 using CalnoTor.Core.Update;
 using CalnoTor.App.Integration;
 using CalnoTor.App.Instalacao;
+using CalnoTor.Core.Instalacao;
 using CalnoTor.App.Connector;
 using CalnoTor.Tunnel.Connector;
 using System.Text.Json;
@@ -141,8 +142,8 @@ public partial class AdminWindow : Window
 
         AutoUpdateCheck.IsChecked = config.Update.Enabled;
         var savedChannel = UpdateChannels.Normalize(config.Update.Channel);
-        ChannelBetaRadio.IsChecked = savedChannel == "beta";
-        ChannelStableRadio.IsChecked = savedChannel == "stable";
+        ChannelBetaRadio.IsChecked = savedChannel == UpdateChannels.Beta;
+        ChannelStableRadio.IsChecked = savedChannel == UpdateChannels.Stable;
         RefreshUpdateVersionText();
         _updateService.StatusChanged += RefreshUpdateStatus;
         RefreshUpdateStatus();
@@ -673,7 +674,7 @@ public partial class AdminWindow : Window
         var aviso = OverlapAutoHideRadio.IsChecked == true
             && GavetaNotifyOnlyRadio.IsChecked == true
             && GavetaNotifyCheck.IsChecked == true
-                ? CalnoTor.App.Shell.WindowsNotificationService.BlockedReason()
+                ? WindowsNotificationService.BlockedReason()
                 : null;
         GavetaNotifyBlockedText.Text = aviso ?? string.Empty;
         GavetaNotifyBlockedText.Visibility = aviso is null ? Visibility.Collapsed : Visibility.Visible;
@@ -695,7 +696,7 @@ public partial class AdminWindow : Window
         OverlapOffRadio.IsEnabled = !auto;
         OverlapAutoHideRadio.IsEnabled = !auto;
 
-        var threshold = 1600;
+        var threshold = OverlapMitigationPolicy.GavetaBelowWidth;
         if (!auto)
         {
             /* saindo do estado gerenciado pela resolução, restaura a escolha manual em vez de deixar o último inquilino */
@@ -846,7 +847,7 @@ public partial class AdminWindow : Window
 
     /// <summary>Canal marcado no momento, antes de salvar a config.</summary>
     private string SelectedUpdateChannel() =>
-        ChannelBetaRadio.IsChecked == true ? "beta" : "stable";
+        ChannelBetaRadio.IsChecked == true ? UpdateChannels.Beta : UpdateChannels.Stable;
 
     private void RefreshUpdateVersionText() =>
         CurrentVersionText.Text = $"Versão instalada: {_updateService.CurrentVersionLabel} · canal {UpdateChannels.DisplayName(SelectedUpdateChannel())}";
@@ -906,7 +907,7 @@ public partial class AdminWindow : Window
             ? "Este computador ainda não respondeu ao termo de gravação."
             : accepted
                 ? $"Aceita neste computador em {aceite.Em.LocalDateTime:dd/MM/yyyy HH:mm}."
-                : $"Não aceita neste computador{(aceite.Versao == "1" ? $" (resposta de {aceite.Em.LocalDateTime:dd/MM/yyyy HH:mm})" : " (termo novo ainda não respondido)")}.";
+                : $"Não aceita neste computador{(aceite.Versao == TermoGravacao.Versao ? $" (resposta de {aceite.Em.LocalDateTime:dd/MM/yyyy HH:mm})" : " (termo novo ainda não respondido)")}.";
         GravacaoAceitarButton.Visibility = accepted ? Visibility.Collapsed : Visibility.Visible;
         GravacaoRevogarButton.Visibility = accepted ? Visibility.Visible : Visibility.Collapsed;
     }
@@ -1147,7 +1148,7 @@ public partial class AdminWindow : Window
 
     private void OnResetHomeUrlClick(object sender, RoutedEventArgs e)
     {
-        HomeUrlBox.Text = "https://app.vitrine.example/p/vitrine-geral-default";
+        HomeUrlBox.Text = HomeUrlPolicy.Default;
     }
 
     private void OnSaveClick(object sender, RoutedEventArgs e)
@@ -1193,7 +1194,7 @@ public partial class AdminWindow : Window
                 : ThemeLightRadio.IsChecked == true ? ThemeMode.Light
                 : ThemeMode.System,
             StartWithWindows = StartWithWindowsCheck.IsChecked == true,
-            Hotkey = string.IsNullOrWhiteSpace(HotkeyBox.Text) ? "Ctrl+Alt+S+P" : HotkeyBox.Text.Trim(),
+            Hotkey = string.IsNullOrWhiteSpace(HotkeyBox.Text) ? WidgetConfig.DefaultHotkey : HotkeyBox.Text.Trim(),
             AutoOverlapByResolution = AutoOverlapCheck.IsChecked == true,
             OverlapMitigation = _manualOverlapMode,
             Erp = new ErpIntegrationConfig
@@ -1229,9 +1230,9 @@ public partial class AdminWindow : Window
             Gaveta = new GavetaConfig
             {
                 AutoExpandOnActivity = GavetaNotifyOnlyRadio.IsChecked != true,
-                BlinkSeconds = ReadClamped(GavetaBlinkSecondsBox.Text, 5, 5, 300),
+                BlinkSeconds = ReadClamped(GavetaBlinkSecondsBox.Text, 5, GavetaConfig.MinBlinkSeconds, GavetaConfig.MaxBlinkSeconds),
                 NotificationsEnabled = GavetaNotifyCheck.IsChecked == true,
-                NotificationIntervalMinutes = ReadClamped(GavetaNotifyIntervalBox.Text, 15, 1, 240),
+                NotificationIntervalMinutes = ReadClamped(GavetaNotifyIntervalBox.Text, 15, GavetaConfig.MinNotificationIntervalMinutes, GavetaConfig.MaxNotificationIntervalMinutes),
             },
             Chamado = _chamado,
             Instalacao = new InstalacaoConfig

@@ -118,7 +118,7 @@ public sealed partial class ChamadoClient : IDisposable
     private async Task<long> QueryPersistedAsync(string uploadUrl, long total, CancellationToken token)
     {
         using var response = await SendUploadAsync(uploadUrl,
-            ByteArrayContent(Array.Empty<byte>(), 0, ResumableUpload.StatusContentRange(total)), ApiTimeout, token);
+            VideoContent(Array.Empty<byte>(), 0, ResumableUpload.StatusContentRange(total)), ApiTimeout, token);
         return ReadUploadProgress(response, total);
     }
 
@@ -129,7 +129,7 @@ public sealed partial class ChamadoClient : IDisposable
     private async Task<long> PutChunkAsync(string uploadUrl, byte[] buffer, long offset, int length, long total, CancellationToken token)
     {
         using var response = await SendUploadAsync(uploadUrl,
-            ByteArrayContent(buffer, length, ResumableUpload.ChunkContentRange(offset, length, total)), ChunkTimeout, token);
+            VideoContent(buffer, length, ResumableUpload.ChunkContentRange(offset, length, total)), ChunkTimeout, token);
         return ReadUploadProgress(response, total);
     }
 
@@ -144,11 +144,11 @@ public sealed partial class ChamadoClient : IDisposable
             response.Headers.TryGetValues("Range", out var ranges) ? string.Join(",", ranges) : null),
         404 or 410 => throw new ChamadoException(ChamadoFailure.Reopen,
             $"A sessão de upload do vídeo expirou (HTTP {(int)response.StatusCode})."),
-        int chave => throw new ChamadoException(ChamadoFailure.RetryLater,
-            $"O GCS recusou o pedaço do vídeo (HTTP {chave})."),
+        int status => throw new ChamadoException(ChamadoFailure.RetryLater,
+            $"O GCS recusou o pedaço do vídeo (HTTP {status})."),
     };
 
-    private static ByteArrayContent ByteArrayContent(byte[] buffer, int length, string contentRange)
+    private static ByteArrayContent VideoContent(byte[] buffer, int length, string contentRange)
     {
         var content = new ByteArrayContent(buffer, 0, length);
         content.Headers.ContentType = new MediaTypeHeaderValue("video/mp4");

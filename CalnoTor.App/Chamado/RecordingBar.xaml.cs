@@ -65,7 +65,7 @@ public partial class RecordingBar : Window
 
         NativeMethods.SetWindowPos(
             new WindowInteropHelper(this).Handle, NativeMethods.HwndTopmost, left, top, 0, 0,
-            NativeMethods.SWP_NOSIZE | NativeMethods.SWP_NOACTIVATE);
+            SetWindowPosFlags.NoSize | SetWindowPosFlags.NoActivate);
     }
 
     /// <summary>O tempo gravado, limitado ao teto do ChamadoService (a gravação sobe sozinha ao batê-lo, mas esta barra pode vencer a corrida do timer do ChamadoService em milissegundos: sem o clamp o visor mostraria 5:01 antes da janela fechar).</summary>

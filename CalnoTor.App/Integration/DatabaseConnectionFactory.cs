@@ -18,7 +18,7 @@ public sealed class DatabaseConfigurationException : Exception
 /// <summary>Transforma a conexão estruturada da tela no objeto concreto de cada ADO.NET.</summary>
 public static class DatabaseConnectionFactory
 {
-    private const int ConnectTimeoutSeconds = 15;
+    internal const int ConnectTimeoutSeconds = 15;
 
     public static DbConnection Create(DatabaseIntegrationConfig config)
     {
@@ -45,7 +45,7 @@ public static class DatabaseConnectionFactory
             DatabaseProvider.Oracle => new OracleConnection(builder.ConnectionString),
             DatabaseProvider.Firebird => new FbConnection(builder.ConnectionString),
             DatabaseProvider.Sqlite => new SqliteConnection(builder.ConnectionString),
-            _ => new System.Data.Odbc.OdbcConnection(builder.ConnectionString),
+            _ => new OdbcConnection(builder.ConnectionString),
         };
     }
 

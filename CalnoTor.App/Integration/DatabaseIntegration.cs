@@ -73,7 +73,7 @@ public static class DatabaseIntegration
             var provider = DatabaseProviders.Get(config.Provider);
             var prepared = SqlCommandTemplate.Prepare(NormalizeQuery(config.Provider, config.Query ?? string.Empty), message, provider.ParameterStyle);
 
-            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(Math.Max(5, config.CommandTimeoutSeconds) + 15));
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(Math.Max(5, config.CommandTimeoutSeconds) + DatabaseConnectionFactory.ConnectTimeoutSeconds));
             await using var connection = DatabaseConnectionFactory.Create(config);
             await connection.OpenAsync(timeout.Token);
             await using var transaction = await connection.BeginTransactionAsync(timeout.Token);
@@ -113,7 +113,7 @@ public static class DatabaseIntegration
 
         if (parameter is System.Data.Odbc.OdbcParameter && value.Value is long longValue)
         {
-            parameter.Value = longValue is >= int.MinValue and <= int.MaxValue ? (decimal)(int)longValue : (decimal)longValue;
+            parameter.Value = (decimal)longValue;
         }
 
         if (parameter is Npgsql.NpgsqlParameter npgsql && value.Value is string)

@@ -107,9 +107,9 @@ public sealed class AppBarController : IDisposable
 
     /// <summary>Posiciona a janela encostada na borda do monitor,
     /// sem reservar a tela como AppBar.</summary>
-    public void PositionFloating(Rectangle monitorBoundsPx, int widthPx, PanelSide side)
+    public void PositionFloating(Rectangle workAreaPx, int widthPx, PanelSide side)
     {
-        MoveWindowToRect(ComputeRect(monitorBoundsPx, widthPx, ToEdge(side)));
+        MoveWindowToRect(ComputeRect(workAreaPx, widthPx, ToEdge(side)));
         ReassertTopmost();
     }
 

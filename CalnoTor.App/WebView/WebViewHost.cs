@@ -14,7 +14,7 @@ namespace CalnoTor.App.WebView;
 /// </summary>
 public sealed class WebViewHost
 {
-    private readonly Microsoft.Web.WebView2.Wpf.WebView2CompositionControl _webView;
+    private readonly WebView2CompositionControl _webView;
 
     /// <summary>
     /// Limita o cache de disco do WebView2 a 64 MiB e os processos de renderização a um só.
@@ -43,7 +43,7 @@ public sealed class WebViewHost
 
     private bool _networkCaptureEnabled;
 
-    public WebViewHost(Microsoft.Web.WebView2.Wpf.WebView2CompositionControl webView)
+    public WebViewHost(WebView2CompositionControl webView)
     {
         _webView = webView;
     }

@@ -74,7 +74,7 @@ public sealed class DebugLogService
         {
             Directory.CreateDirectory(_logDirectory!);
             var filePath = Path.Combine(_logDirectory!, $"log-{entry.Timestamp:yyyyMMdd}.txt");
-            File.AppendAllText(filePath, entry?.ToString() + Environment.NewLine, new UTF8Encoding(true));
+            File.AppendAllText(filePath, entry.ToString() + Environment.NewLine, new UTF8Encoding(true));
         }
         catch
         {

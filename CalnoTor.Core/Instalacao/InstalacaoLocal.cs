@@ -54,7 +54,7 @@ public sealed class EventoBuffer
     private readonly object _lock = new();
     private readonly List<(long Seq, EventoUso Item)> _items = [];
 
-    public EventoBuffer(System.Collections.Generic.IEnumerable<EventoUso>? pendente = null)
+    public EventoBuffer(IEnumerable<EventoUso>? pendente = null)
     {
         if (pendente is null)
             return;
@@ -125,10 +125,10 @@ public sealed class InstalacaoState
     public bool IsRegistered => !string.IsNullOrEmpty(InstalacaoId) && !string.IsNullOrEmpty(Token);
 
     /// <summary>O termo precisa de resposta do usuário: nunca foi respondido ou foi para outra edição do texto.</summary>
-    public bool PrecisaPerguntarTermo => Aceite is null || Aceite.Versao != "1";
+    public bool PrecisaPerguntarTermo => Aceite is null || Aceite.Versao != TermoGravacao.Versao;
 
     /// <summary>Gravação aceita para a edição vigente do termo; aceite de edição antiga não conta.</summary>
-    public bool GravacaoAceita => Aceite is { Aceito: true } && Aceite.Versao == "1";
+    public bool GravacaoAceita => Aceite is { Aceito: true } && Aceite.Versao == TermoGravacao.Versao;
 
     /// <summary>
     /// Tempo de uso ainda não entregue ao servidor.

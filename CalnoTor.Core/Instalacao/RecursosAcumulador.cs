@@ -20,11 +20,11 @@ public sealed class RecursosAcumulador
         var amostras = _amostras.ToArray();
         _amostras.Clear();
 
-        var suporte = Array.Exists(amostras, a => a.Gravando == "suporte");
-        var chamado = Array.Exists(amostras, a => a.Gravando == "chamado");
-        string? canal = (chamado && suporte) ? "suporte"
-            : chamado ? "chamado"
-            : suporte ? "suporte"
+        var suporte = Array.Exists(amostras, a => a.Gravando == RecursosSinal.GravandoSuporte);
+        var chamado = Array.Exists(amostras, a => a.Gravando == RecursosSinal.GravandoChamado);
+        string? canal = (chamado && suporte) ? RecursosSinal.GravandoSuporte
+            : chamado ? RecursosSinal.GravandoChamado
+            : suporte ? RecursosSinal.GravandoSuporte
             : null;
 
         var ramLivre = int.MaxValue;

@@ -95,7 +95,7 @@ public sealed class UpdateAttemptTracker
                 return null;
             return new Attempt(version, dto.Attempts);
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
         {
             // Ilegível conta como ausente: perder a proteção desta vez vale menos
             // do que perder o boot.

@@ -8,8 +8,6 @@ internal static class NativeMethods
     public static readonly IntPtr HwndTopmost = new(-1);
 
     public const uint WDA_EXCLUDEFROMCAPTURE = 0x00000011;
-    public const SetWindowPosFlags SWP_NOSIZE = SetWindowPosFlags.NoSize;
-    public const SetWindowPosFlags SWP_NOACTIVATE = SetWindowPosFlags.NoActivate;
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
     public static extern uint RegisterWindowMessage(string lpString);
