@@ -21,7 +21,7 @@ public enum DatabaseProvider
 }
 
 /// <summary>
-/// How DatabaseConnectionString is interpreted.
+/// How the connection fields of DatabaseIntegrationConfig are interpreted.
 /// </summary>
 public enum DatabaseConnectionKind
 {
