@@ -256,7 +256,7 @@ public sealed class WebViewHost
         }
 
         var scheme = uri.Scheme;
-        if (scheme is "http" or "https" or "file" or "about" or "data" || !ExternalSchemes.Contains(scheme))
+        if (!ExternalSchemes.Contains(scheme))
         {
             return false;
         }
