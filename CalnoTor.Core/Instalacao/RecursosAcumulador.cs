@@ -22,9 +22,8 @@ public sealed class RecursosAcumulador
 
         var suporte = Array.Exists(amostras, a => a.Gravando == RecursosSinal.GravandoSuporte);
         var chamado = Array.Exists(amostras, a => a.Gravando == RecursosSinal.GravandoChamado);
-        string? canal = (chamado && suporte) ? RecursosSinal.GravandoSuporte
+        string? canal = suporte ? RecursosSinal.GravandoSuporte
             : chamado ? RecursosSinal.GravandoChamado
-            : suporte ? RecursosSinal.GravandoSuporte
             : null;
 
         var ramLivre = int.MaxValue;
