@@ -111,7 +111,7 @@ public static class DatabaseIntegration
         parameter.ParameterName = value.Name;
         parameter.Value = value.Value ?? DBNull.Value;
 
-        if (parameter is System.Data.Odbc.OdbcParameter && value.Value is long longValue)
+        if (parameter is OdbcParameter && value.Value is long longValue)
         {
             parameter.Value = (decimal)longValue;
         }
@@ -121,7 +121,7 @@ public static class DatabaseIntegration
             npgsql.NpgsqlDbType = NpgsqlDbType.Unknown;
         }
 
-        if (value.Value is string && (parameter is Oracle.ManagedDataAccess.Client.OracleParameter or System.Data.Odbc.OdbcParameter))
+        if (value.Value is string && (parameter is Oracle.ManagedDataAccess.Client.OracleParameter or OdbcParameter))
         {
             // Oracle deve vincular texto para VARCHAR2/CHAR. Enviar NVARCHAR/NCHAR (padrão do
             // OracleDbType.Varchar2) provoca ORA-01858 e invalida predicados em PCPLIST.CODCOB
