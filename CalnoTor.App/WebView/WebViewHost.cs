@@ -255,8 +255,7 @@ public sealed class WebViewHost
             return false;
         }
 
-        var scheme = uri.Scheme;
-        if (!ExternalSchemes.Contains(scheme))
+        if (!ExternalSchemes.Contains(uri.Scheme))
         {
             return false;
         }
