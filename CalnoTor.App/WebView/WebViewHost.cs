@@ -435,8 +435,7 @@ public sealed class WebViewHost
         var body = Encoding.UTF8.GetString(requestBytes);
         DebugLogService.Instance.Log(LogCategory.WebView, $"Evento de rede capturado: {body}");
 
-        var json = "{}";
-        var jsonResponseStream = new MemoryStream(Encoding.UTF8.GetBytes(json));
+        var jsonResponseStream = new MemoryStream(Encoding.UTF8.GetBytes("{}"));
         e.Response = _webView.CoreWebView2.Environment
             .CreateWebResourceResponse(jsonResponseStream, 200, "OK", "Content-Type: application/json");
 
