@@ -10,7 +10,7 @@ namespace CalnoTor.App.Shell;
 
 /// <summary>
 /// Controla o registro da janela como AppBar (barra de tarefas) do Windows
-/// via SHAppBar, encostada em uma borda do monitor.
+/// via SHAppBarMessage, encostada em uma borda do monitor.
 /// </summary>
 public sealed class AppBarController : IDisposable
 {
