@@ -56,7 +56,7 @@ public static class UpdateChannelResolver
         // A versão mais alta ganha; o empate entre os feeds fica com o primeiro,
         // o estável.
         UpdateOffer? newest = offers.MaxBy(offer => offer.Manifest.Version, AppVersion.Comparer);
-        return new UpdateResolution(newest!, failures);
+        return new UpdateResolution(newest, failures);
     }
 
     /// <summary>
