@@ -3,7 +3,6 @@ using System.IO;
 using CalnoTor.App.Integration;
 using CalnoTor.Core.Chamado;
 using CalnoTor.Core.Debug;
-using IOFile = System.IO.File;
 
 namespace CalnoTor.App.Chamado;
 
@@ -328,7 +327,7 @@ public sealed class ChamadoService : IDisposable
     {
         try
         {
-            IOFile.Delete(path);
+            File.Delete(path);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
