@@ -93,7 +93,7 @@ public partial class RecordingBar : Window
 
     private void OnDiscardClick(object sender, RoutedEventArgs e)
     {
-        var pergunta = MessageBox.Show(
+        var resposta = MessageBox.Show(
             this,
             "Descartar a gravação? O vídeo é apagado e nenhum chamado é aberto.",
             "Descartar gravação",
@@ -101,6 +101,6 @@ public partial class RecordingBar : Window
             MessageBoxImage.Question,
             MessageBoxResult.No);
 
-        if (pergunta == MessageBoxResult.Yes) DiscardRequested?.Invoke();
+        if (resposta == MessageBoxResult.Yes) DiscardRequested?.Invoke();
     }
 }
