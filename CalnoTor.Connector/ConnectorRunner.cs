@@ -71,8 +71,7 @@ public sealed class ConnectorRunner
             }
             catch (Exception exc)
             {
-                string message = exc.Message;
-                Update(() => _lastError = $"Conexão com o relay falhou: {message}");
+                Update(() => _lastError = $"Conexão com o relay falhou: {exc.Message}");
             }
 
             // A sessão que chegou ao welcome (também a que caiu depois dele) recomeça a espera do início.
