@@ -95,7 +95,16 @@ public sealed class ScreenRecorder
         _source.SampleRequested += OnSampleRequested;
 
         _deliveryTimer = new Timer(_ => Guarded(TryDeliver), null, Timeout.Infinite, Timeout.Infinite);
-        _output = new FileStream(outputPath, FileMode.Create, FileAccess.ReadWrite, FileShare.None);
+        try
+        {
+            _output = new FileStream(outputPath, FileMode.Create, FileAccess.ReadWrite, FileShare.None);
+        }
+        catch
+        {
+            // Sem o arquivo não há gravador para o StartAsync fechar: a captura já criada é liberada aqui.
+            DisposeCapture();
+            throw;
+        }
     }
 
     /// <summary>Tamanho da área gravada, em pixels.</summary>
