@@ -18,6 +18,7 @@ public partial class MainWindow
 {
     private ActiveCaptura? _captura;
     private bool _capturaStarting;
+    private string? _capturaStopPedido;
 
     private async void OnCapturaMessage(JsonElement root)
     {
@@ -32,6 +33,11 @@ public partial class MainWindow
             if (_captura?.Message.CapturaId == message.CapturaId)
             {
                 await StopCapturaAsync("parada pedida pela página");
+            }
+            else if (_capturaStarting)
+            {
+                // Os gravadores ainda estão começando: a parada vale assim que a captura for registrada.
+                _capturaStopPedido = message.CapturaId;
             }
             return;
         }
@@ -67,6 +73,7 @@ public partial class MainWindow
         }
 
         _capturaStarting = true;
+        _capturaStopPedido = null;
         var recorders = new List<(ScreenRecorder Recorder, PendingCapturaMonitor Monitor)>();
         var options = ScreenRecorderOptions.Chamado with { MaxFramesPerSecond = message.FramesPerSecond };
         try
@@ -103,6 +110,10 @@ public partial class MainWindow
         Log(LogCategory.Chamado, $"Captura {id}: gravando {recorders.Count} de {monitors.Count} monitor(es) "
             + $"a {message.FramesPerSecond} quadro(s)/s, até {message.MaxDuration.TotalMinutes:0} min.");
         UpdateRecordingState();
+        if (_capturaStopPedido == id)
+        {
+            await StopCapturaAsync("parada pedida pela página");
+        }
     }
 
     /// <summary>Fecha os vídeos e entrega a captura ao envio; o que não fechou inteiro é apagado.</summary>
