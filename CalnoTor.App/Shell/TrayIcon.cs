@@ -1,5 +1,6 @@
 using System.Drawing;
 using System.Windows.Forms;
+using CalnoTor.App.Shell.Interop;
 
 namespace CalnoTor.App.Shell;
 
@@ -25,7 +26,10 @@ public sealed class TrayIcon : IDisposable
                 var size = bitmap.Width / 2;
                 graphics.FillEllipse(Brushes.Red, bitmap.Width - size, bitmap.Height - size, size, size);
             }
-            _recording = Icon.FromHandle(bitmap.GetHicon());
+            // Icon.FromHandle não é dono do HICON: a cópia é, e o original é destruído aqui.
+            var handle = bitmap.GetHicon();
+            _recording = (Icon)Icon.FromHandle(handle).Clone();
+            NativeMethods.DestroyIcon(handle);
         }
 
         var menu = new ContextMenuStrip();
@@ -56,5 +60,7 @@ public sealed class TrayIcon : IDisposable
         _icon.Visible = false;
         _icon.ContextMenuStrip?.Dispose();
         _icon.Dispose();
+        _recording.Dispose();
+        _normal.Dispose();
     }
 }

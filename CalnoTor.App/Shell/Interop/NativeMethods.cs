@@ -2,7 +2,7 @@ using System.Runtime.InteropServices;
 
 namespace CalnoTor.App.Shell.Interop;
 
-/// <summary>Chamadas Win32 usadas pela AppBar, pela barra de gravação e pelo início do widget.</summary>
+/// <summary>Chamadas Win32 usadas pela AppBar, pela barra de gravação, pelo ícone da bandeja e pelo início do widget.</summary>
 internal static class NativeMethods
 {
     public static readonly IntPtr HwndTopmost = new(-1);
@@ -34,6 +34,10 @@ internal static class NativeMethods
     [DllImport("user32.dll", SetLastError = true)]
     [return: MarshalAs(UnmanagedType.Bool)]
     public static extern bool SetWindowDisplayAffinity(IntPtr hWnd, uint dwAffinity);
+
+    [DllImport("user32.dll", SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    public static extern bool DestroyIcon(IntPtr hIcon);
 }
 
 /// <summary>APPBARDATA do shell.</summary>
