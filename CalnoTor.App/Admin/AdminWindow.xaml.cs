@@ -286,9 +286,10 @@ public partial class AdminWindow : Window
         UpdateIntegrationPanels();
     }
 
-    private void OnErpCustomNameChanged(object sender, System.Windows.Controls.TextChangedEventArgs e) => SyncErpUrlTemplateWithSelectedErp();
+    /* a cada tecla do nome o template só acompanha se puder ser trocado direto; a pergunta fica para a troca de ERP e o botão do modelo padrão */
+    private void OnErpCustomNameChanged(object sender, System.Windows.Controls.TextChangedEventArgs e) => SyncErpUrlTemplateWithSelectedErp(askToReplace: false);
 
-    private void SyncErpUrlTemplateWithSelectedErp()
+    private void SyncErpUrlTemplateWithSelectedErp(bool askToReplace = true)
     {
         if (_isInitializing)
         {
@@ -314,6 +315,11 @@ public partial class AdminWindow : Window
             || string.Equals(currentValue, _autoFilledTemplate, StringComparison.Ordinal);
         if (!canReplaceSilently)
         {
+            if (!askToReplace)
+            {
+                return;
+            }
+
             var replace = MessageBox.Show(
                 this,
                 $"O campo \"URL do ERP\" já tem um template diferente do padrão sugerido para \"{selectedName}\":\n\n"
@@ -1094,6 +1100,7 @@ public partial class AdminWindow : Window
         }
 
         string? erro = null;
+        var campo = FileTempExtensionBox;
         var temp = FileTempExtensionBox.Text;
         var final = FileFinalExtensionBox.Text;
         if (!string.IsNullOrWhiteSpace(temp) && !IntegrationFileName.IsValidExtension(temp))
@@ -1103,6 +1110,7 @@ public partial class AdminWindow : Window
         else if (!string.IsNullOrWhiteSpace(final) && !IntegrationFileName.IsValidExtension(final))
         {
             erro = "A extensão do arquivo pronto só pode ter letras e números (até 10), ex: .txt";
+            campo = FileFinalExtensionBox;
         }
         else if (IntegrationFileName.NormalizeExtension(temp, ".tmp") == IntegrationFileName.NormalizeExtension(final, ".txt"))
         {
@@ -1115,7 +1123,7 @@ public partial class AdminWindow : Window
         }
 
         MessageBox.Show(this, erro, "Extensão do arquivo inválida", MessageBoxButton.OK, MessageBoxImage.Warning);
-        FileTempExtensionBox.Focus();
+        campo.Focus();
         return false;
     }
 
